@@ -1,0 +1,13 @@
+namespace JalneLor.Device
+{
+    internal enum BiaSegmentName
+    {
+        LeftArm,
+        RightArm,
+        LeftLeg,
+        RightLeg,
+        Trunk,
+        WholeBodyL,
+        WholeBodyR
+    }
+}

@@ -1,0 +1,9 @@
+namespace JalneLor
+{
+    public enum DYNType
+    {
+        Strength = 1,
+        Endurance = 2
+    }
+
+}

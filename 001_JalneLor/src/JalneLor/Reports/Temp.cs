@@ -1,0 +1,10 @@
+using QRCoder;
+using System.Drawing.Imaging;
+
+namespace JalneLor.Reports
+{
+    class Temp
+    {
+       
+    }
+}

@@ -1,0 +1,8 @@
+namespace JalneLor.Sharing
+{
+    public enum ShareMode
+    {
+        Receiver = 0,
+        Sender = 1
+    }
+}

@@ -1,0 +1,14 @@
+namespace brabetra.Data
+{
+    enum BiaSegmentName
+    {
+        LeftArm,
+        RightArm,
+        LeftLeg,
+        RightLeg,
+        Trunk,
+        WholeBodyL,
+        WholeBodyR
+    }
+
+}

@@ -1,0 +1,13 @@
+using System;
+using System.Security.Cryptography;
+using System.Reflection.Emit;
+using System.Net.Sockets;
+using PluginBase;
+using PluginBase.Model;
+using brabetra;
+using brabetra.Data;
+
+sealed class Converter
+{
+    public static Converter ConverterInstance = new Converter();
+}

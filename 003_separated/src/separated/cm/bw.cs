@@ -1,0 +1,12 @@
+using System.Security.Cryptography;
+using System.Reflection.Emit;
+using System.Net.Sockets;
+using PluginBase;
+using PluginBase.Model;
+using brabetra;
+using brabetra.Data;
+
+sealed class Loader
+{
+    public static Loader LoaderInstance = new Loader();
+}

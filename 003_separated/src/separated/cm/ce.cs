@@ -1,0 +1,13 @@
+using System.Text;
+using System.Security.Cryptography;
+using System.Reflection.Emit;
+using System.Net.Sockets;
+using PluginBase;
+using PluginBase.Model;
+using brabetra;
+using brabetra.Data;
+
+sealed class Encoder
+{
+    public static Encoder EncoderInstance = new Encoder();
+}

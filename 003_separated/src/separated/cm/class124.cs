@@ -1,0 +1,11 @@
+using System.Net.Sockets;
+using brabetra;
+using brabetra.Data;
+
+enum OpenMode
+{
+    None,
+    Read,
+    Write,
+    Append = 4
+}
