@@ -9,4 +9,6 @@ using brabetra.Data;
 sealed class Mapper
 {
     public static Mapper MapperInstance = new Mapper();
+
+    internal static Phase Map(int i) => (Phase)(i & 3);
 }

@@ -9,4 +9,8 @@ using brabetra.Data;
 sealed class Builder
 {
     internal static Builder BuilderInstance = new Builder();
+
+    internal static Phase Current;
+
+    internal static void Run(Phase phase) => Current = phase;
 }

@@ -4,6 +4,7 @@ namespace brabetra.Data
     {
         Muz = 1,
         Zena = 0,
+        Female = Zena,
         Jine = 2
     }
 

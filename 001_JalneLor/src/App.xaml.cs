@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace JalneLor
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,6 @@
+using System;
+
+internal static class ExceptionExtensions
+{
+    internal static string GetError(this Exception ex) => ex.Message;
+}
