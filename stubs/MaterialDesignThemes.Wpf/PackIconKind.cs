@@ -1,0 +1,28 @@
+// Stands in for MaterialDesignThemes.Wpf.PackIconKind (package not served): only the kinds the program names.
+// Each name is also a Material.Icons.MaterialIconKind, whose path data PackIcon draws.
+namespace MaterialDesignThemes.Wpf
+{
+    public enum PackIconKind
+    {
+        Alert,
+        AlertCircle,
+        AlertOctagon,
+        ArrowDownBold,
+        ArrowUpBold,
+        Bluetooth,
+        BluetoothConnect,
+        BluetoothOff,
+        BluetoothSettings,
+        CheckCircle,
+        CloseCircle,
+        Fan,
+        HelpCircleOutline,
+        InformationOutline,
+        Lungs,
+        Plus,
+        Pulse,
+        Stop,
+        Usb,
+        UsbOff
+    }
+}
