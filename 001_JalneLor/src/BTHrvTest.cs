@@ -50,7 +50,7 @@ namespace JalneLor.Analysis
                 {
                     Segments = new List<HrvSegment>()
                     {
-                        new HrvSegment() { EBC = bs.EBC, Quality = quality, AnomalyDetected = quality != null ? quality.Verdict != EcgVerdict.Usable : null }
+                        new HrvSegment() { EBC = bs.EBC, Quality = quality, AnomalyDetected = quality != null ? quality.Verdict != EcgVerdict.Ok : null }
                     }
                 }
             };
@@ -142,7 +142,7 @@ namespace JalneLor.Analysis
 
                 if (quality != null)
                 {
-                    segment.AnomalyDetected = quality.Verdict != EcgVerdict.Usable;
+                    segment.AnomalyDetected = quality.Verdict != EcgVerdict.Ok;
                 }
                 else
                 {
@@ -162,7 +162,7 @@ namespace JalneLor.Analysis
 
         internal static (ScatterPoint[] points, double minX, double maxX) GetPoincarePlot(HrvSegment r)
         {
-            ScatterPoint[] points = new ScatterPoint[r.HeartBeats.Count - 1];
+            ScatterPoint[] points = new ScatterPoint[Math.Max(0, r.HeartBeats.Count - 1)];
             double minX = double.MaxValue;
             double maxX = double.MinValue;
             for (int i = 1; i < r.HeartBeats.Count; i++)

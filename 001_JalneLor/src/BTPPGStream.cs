@@ -172,7 +172,7 @@ namespace JalneLor.Analysis
 
                 if (actual < low || actual > high)
                 {
-                    complexData[i] = complexData[Length - i - 1] = 0;
+                    complexData[i] = complexData[(Length - i) % Length] = 0;
                 }
             }
 

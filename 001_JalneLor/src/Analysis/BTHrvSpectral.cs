@@ -3,6 +3,7 @@ using MathNet.Numerics.Distributions;
 using MathNet.Numerics.IntegralTransforms;
 using MathNet.Numerics.Interpolation;
 using JalneLor.Analysis;
+using JalneLor.DrawingTools;
 using JalneLor.Helpers;
 using JalneLor.ReportsV2.Trendy;
 using System;

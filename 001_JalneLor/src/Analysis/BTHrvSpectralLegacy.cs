@@ -1,6 +1,7 @@
 using MathNet.Filtering.Windowing;
 using MathNet.Numerics.Interpolation;
 using MathNet.Numerics.IntegralTransforms;
+using JalneLor.DrawingTools;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -21,8 +21,8 @@ namespace JalneLor.Analysis
         {
             switch (measurement.Analysis)
             {
-                case HRPDefaultAnalysis.ShortPpg:
-                case HRPDefaultAnalysis.ShortEcg:
+                case HRPDefaultAnalysis.HRV_SHORT:
+                case HRPDefaultAnalysis.HRV_LONG:
                     {
                         BTStream stream;
                         if (rawData.Placement == HRVPlacement.PPG)
@@ -39,8 +39,8 @@ namespace JalneLor.Analysis
         {
             switch (measurement.Analysis)
             {
-                case HRPDefaultAnalysis.Orthostatic:
-                case HRPDefaultAnalysis.NTG:
+                case HRPDefaultAnalysis.HRV_L_S_L:
+                case HRPDefaultAnalysis.HRV_Ewing:
                     {
                         List<BTStream> streams;
                         if (rawData.First().Placement == HRVPlacement.PPG)

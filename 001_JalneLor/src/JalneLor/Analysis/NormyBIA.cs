@@ -73,7 +73,7 @@ FAT;F;61;100;22;31";
         /// <param name="gender">gender: M nebo F</param>
         /// <param name="age">age of patient</param>
         /// <returns></returns>
-        public static (float,float) GetNormal(string code, string gender, double age)
+        public static (float min, float max) GetNormal(string code, string gender, double age)
         {
             string code2;
             switch (code)

@@ -1,5 +1,4 @@
 using JalneLor.Device;
-using JalneLor.Devices.Bluetooth;
 using OxyPlot;
 using System;
 using System.Collections.Generic;

@@ -53,7 +53,7 @@ namespace JalneLor.Analysis
 
                 LastEcgAnalysis = EcgAnalysis.Analyze(
                     signalMv,
-                    inhibitDetection: inhibit,
+                    ewing: inhibit,
                     rawData.GetAdditions(),
                     rawData.GetRemovals());
 

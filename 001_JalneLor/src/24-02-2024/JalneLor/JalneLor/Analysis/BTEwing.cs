@@ -3,7 +3,7 @@ using MathNet.Numerics.LinearAlgebra.Factorization;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion.Internal;
 using JalneLor.Device;
 using JalneLor.Model;
-using JalneLor.Views.ControlsUI;
+using JalneLor.DrawingTools;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -64,13 +64,13 @@ namespace JalneLor.Analysis
             HeartBeat rrmax = start.GetMaxByHR();
             HeartBeat hrmin = stand.GetMinByHR();
             HeartBeat hrmax = stand.GetMaxByHR();
-            s.OtherResults.Add("30:15Ratio", ((float)_30th.iHR / _45th.iHR).EnsureNotNan<float>());
+            s.OtherResults.Add("30:15Ratio", ((float)(_30th.iHR / _45th.iHR)).EnsureNotNan<float>());
             s.OtherResults.Add("HRrest", hrrest);
-            s.OtherResults.Add("HRmax", hrmax.iHR);
-            s.OtherResults.Add("HRmin", hrmin.iHR);
-            s.OtherResults.Add("HRmax/HRmin", ((float)hrmax.iHR / hrmin.iHR).EnsureNotNan<float>());
+            s.OtherResults.Add("HRmax", (float)hrmax.iHR);
+            s.OtherResults.Add("HRmin", (float)hrmin.iHR);
+            s.OtherResults.Add("HRmax/HRmin", ((float)(hrmax.iHR / hrmin.iHR)).EnsureNotNan<float>());
             s.OtherResults.Add("RRmax/RRmin", ((float)hrmin.Length / hrmax.Length).EnsureNotNan<float>());
-            s.OtherResults.Add("HRmax-HRrest", hrmax.iHR - hrmin.iHR);
+            s.OtherResults.Add("HRmax-HRrest", (float)(hrmax.iHR - hrrest));
             s.OtherResults.Add("HRmax/HRrest", ((float)hrmax.iHR / hrrest).EnsureNotNan<float>());
             s.OtherResults.Add("HRmin/HRrest", ((float)hrmin.iHR / hrrest).EnsureNotNan<float>());
             s.OtherResults.Add("BPpre", 0);
@@ -97,15 +97,15 @@ namespace JalneLor.Analysis
             HeartBeat hrmax = effort.GetMaxByHR();
             HeartBeat hrmin = stop.GetMinByHR();
             float hr = stop.GetAverageHR();
-            s.OtherResults.Add("VR", ((float)hrmax.iHR / hrmin.iHR).EnsureNotNan<float>());
+            s.OtherResults.Add("VR", ((float)(hrmax.iHR / hrmin.iHR)).EnsureNotNan<float>());
             s.OtherResults.Add("tstart", t2);
             s.OtherResults.Add("tmax", hrmax.Position - t2);
             s.OtherResults.Add("tmin", hrmin.Position - t2);
             s.OtherResults.Add("HRrest", hr);
-            s.OtherResults.Add("HRmax", hrmax.iHR);
-            s.OtherResults.Add("HRmin", hrmin.iHR);
+            s.OtherResults.Add("HRmax", (float)hrmax.iHR);
+            s.OtherResults.Add("HRmin", (float)hrmin.iHR);
             s.OtherResults.Add("HRmax/HRrest", ((float)hrmax.iHR / hr).EnsureNotNan<float>());
-            s.OtherResults.Add("HRmax-HRrest", (hrmax.iHR - hr).EnsureNotNan<float>());
+            s.OtherResults.Add("HRmax-HRrest", ((float)(hrmax.iHR - hr)).EnsureNotNan<float>());
             s.OtherResults.Add("HRmin/HRrest", ((float)hrmin.iHR / hr).EnsureNotNan<float>());
         }
 
