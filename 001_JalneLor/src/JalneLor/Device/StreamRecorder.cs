@@ -99,7 +99,7 @@ namespace JalneLor.Device
                 Packets.Add(packet.Value);
             if (packet.HasValue)
             {
-                long diff = packet > last ? packet.Value - last : 255 - last + packet.Value;
+                long diff = packet > last ? packet.Value - last : 256 - last + packet.Value;
                 if (diff > 20 && count > 0)
                     isCorrupted = true;
                 if (count == 0)

@@ -15,11 +15,6 @@ using Windows.Storage.Streams;
 
 namespace JalneLor.BLE.Modern
 {
-    public record PolarH10ScanResult(string DeviceName, ulong BluetoothAddress, int SignalStrengthRssi)
-    {
-        public override string ToString() => $"{DeviceName} ({BluetoothAddress}) [RSSI: {SignalStrengthRssi}]";
-    }
-
     public class PolarH10Client : IDisposable
     {
         #region Constants and UUIDs
