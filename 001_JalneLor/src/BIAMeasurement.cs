@@ -11,7 +11,6 @@ using JalneLor.Crypto;
 using JalneLor.License;
 using JalneLor.API;
 using static QRCoder.PayloadGenerator;
-using JalneLor.Chart;
 
 namespace JalneLor
 {

@@ -7,7 +7,6 @@ using System.IO.Compression;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Automation.Peers;
-using static JalneLor.Constants;
 
 namespace JalneLor.Export
 {
@@ -54,7 +53,7 @@ namespace JalneLor.Export
                         }
                         else
                         {
-                            Session s = await db.Sessions.Include(x => x.HRPs).Include(x => x.BIAs).FirstOrDefaultAsync(x => x.Date == session.Date);
+                            Session s = await db.Sessions.Include(x => x.HRPs).Include(x => x.BIAs).FirstOrDefaultAsync(x => x.Date == session.Date && x.ClientId == dbClient.Id);
                             if (s.BIAs == null || s.BIAs.Count == 0)
                             {
                                 if (session.BIAs?.Count > 0)

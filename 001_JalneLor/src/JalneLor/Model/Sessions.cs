@@ -31,7 +31,7 @@ namespace JalneLor.Model
 
         static Session? session = null;
 
-        static ListBox? lbCheckups = null;
+        static ListBox? lbCheckups;
 
         public static string? TmpNote = null; // used for quick settings of note when starting BIA
 
@@ -332,9 +332,9 @@ namespace JalneLor.Model
                         SessionId = session.Id,
                         Smazano = false,
                         Time = DateTime.Now.RoundToMilliseconds(),
-                        Type = JalneLor.Model.BIAType.Segmental,
+                        Type = BIAType.Segmental,
                         DeviceSN = Globals.GetSerialNumber(),
-                        Software = Check.Version,
+                        Software = Updater.Check.Version,
                         Firmware = BTDevice.device?.Version,
                     };
 
@@ -354,7 +354,7 @@ namespace JalneLor.Model
                         session.BIAs = new HashSet<BIAMeasurement>();
                     session.BIAs.Add(biam);
 
-                    DB.BIAMeasurements.Add(biam);
+                    db.BIAMeasurements.Add(biam);
                     await db.SaveChangesAsync();
 
                     return session;
@@ -389,7 +389,7 @@ namespace JalneLor.Model
                 Directory.CreateDirectory(dir);
                 var path = Path.Combine(dir, $"hrv_{hrp.Time:yyyyMMdd_HHmmss}.bin");
                 File.WriteAllBytes(path, hrp.Data!);
-                File.WriteAllText(Path.ChangeExtension(path, ".json"), JsonSerializer.Serialize(new { time = hrp.Time.Ticks, ispp = hrp.IsPP, analysis = analysisTag, multipart = multidata != null, session = session?.Id, client = client?.Id, version = Check.Version, reason }));
+                File.WriteAllText(Path.ChangeExtension(path, ".json"), JsonSerializer.Serialize(new { time = hrp.Time.Ticks, ispp = hrp.IsPP, analysis = analysisTag, multipart = multidata != null, session = session?.Id, client = client?.Id, version = Updater.Check.Version, reason }));
                 return path;
             }
             catch (Exception ex)
@@ -426,7 +426,7 @@ namespace JalneLor.Model
                     SessionId = session.Id,
                     Smazano = false,
                     Time = DateTime.Now.RoundToMilliseconds(),
-                    Type = JalneLor.Model.HRPType.HRV,
+                    Type = HRPType.HRV,
                     Analysis = analysisTag switch
                     {
                         "B5" => HRPDefaultAnalysis.HRV_SHORT,
@@ -436,7 +436,7 @@ namespace JalneLor.Model
                         _ => HRPDefaultAnalysis.None,
                     },
                     DeviceSN = Globals.GetSerialNumber(),
-                    Software = Check.Version,
+                    Software = Updater.Check.Version,
                     Firmware = BTDevice.device?.Version,
                 };
                 if (multidata == null)
@@ -477,10 +477,10 @@ namespace JalneLor.Model
                         SessionId = session.Id,
                         Smazano = false,
                         Time = DateTime.Now.RoundToMilliseconds(),
-                        Type = JalneLor.Model.HRPType.PPG,
+                        Type = HRPType.PPG,
                         Analysis = HRPDefaultAnalysis.PPG,
                         DeviceSN = Globals.GetSerialNumber(),
-                        Software = Check.Version,
+                        Software = Updater.Check.Version,
                         Firmware = BTDevice.device?.Version,
                     };
                     var recordPPG = new BTRawData(BTDevice.recordPPG!);
@@ -521,7 +521,7 @@ namespace JalneLor.Model
                         Hand = hand,
                         HandlePositionMm = handlePositionMm,
                         DeviceSN = Globals.GetSerialNumber(),
-                        Software = Check.Version,
+                        Software = Updater.Check.Version,
                         Firmware = rawData.Firmware,
                     };
                     m.SetData(rawData);
@@ -537,7 +537,7 @@ namespace JalneLor.Model
                     var freshSession = await db.Sessions.FindAsync(session.Id);
                     if (freshSession != null)
                     {
-                        freshSession.SilaStiskuRuky = (type == JalneLor.Model.DYNType.Strength)
+                        freshSession.SilaStiskuRuky = (type == DYNType.Strength)
                             ? (float)results.MeanPeakForceKg
                             : (float)results.MvcForceKg;
                         session.SilaStiskuRuky = freshSession.SilaStiskuRuky;
@@ -566,7 +566,7 @@ namespace JalneLor.Model
             if (string.IsNullOrEmpty(text))
                 ShowAll();
             else
-                switch (searchText)
+                switch (text)
                 {
                     case "bia":
                         lbCheckups!.ItemsSource = new ObservableCollection<Session>(from x in sessions where x.Smazano == false && x.BIAs.Count > 0 orderby x.Date descending select x);

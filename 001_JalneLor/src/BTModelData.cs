@@ -1,0 +1,31 @@
+using System.IO;
+using JalneLor.Windows;
+
+namespace JalneLor
+{
+    // The program's data folder and the local database backup (BTModel.cs holds MainWindow's code-behind).
+    internal static class BTModel
+    {
+        internal static string AppDataFolder()
+        {
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "JalneLor");
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        // the copy of the local database that the online backup uploads
+        internal static string GetBackupDBLocation() => Path.Combine(AppDataFolder(), "backup", "bt.db");
+
+        // copies the local database aside once a day
+        internal static void Backup()
+        {
+            var config = DatabaseLocationManager.GetConfiguration();
+            if (!DatabaseLocationManager.IsSqliteActive() || !File.Exists(config.DatabaseLocation) || config.LastBackupDate > DateTime.Now.AddDays(-1))
+                return;
+            Directory.CreateDirectory(Path.GetDirectoryName(GetBackupDBLocation()));
+            File.WriteAllBytes(GetBackupDBLocation(), BTFiles.ReadFileWithSharing(config.DatabaseLocation));
+            config.LastBackupDate = DateTime.Now;
+            DatabaseLocationManager.SaveConfiguration(config);
+        }
+    }
+}
