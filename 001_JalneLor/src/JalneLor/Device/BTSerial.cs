@@ -110,15 +110,32 @@ namespace JalneLor.Device
         // signatures.
         string IBTDevice.PortName { get => base.PortName; set => base.PortName = value; }
         bool IBTDevice.IsOpen => base.IsOpen;
-        int IBTDevice.BytesToRead => base.BytesToRead;
+        int IBTDevice.BytesToRead => readCount - readPos + base.BytesToRead;
+
+        // ReadByte vrací byty z bufferu, který plní jedno čtení všeho, co port má: čtení po jednom bytu trvá
+        // na Linuxu ~1 ms a stream (4,6 kB/s) by nestíhal. Každý konec streamu volá DiscardInBuffer, ten ho vyprázdní.
+        private readonly byte[] readBuffer = new byte[4096];
+        private int readPos, readCount;
 
         void IBTDevice.Open()                  => base.Open();
-        int IBTDevice.ReadByte()               => base.ReadByte();
+        int IBTDevice.ReadByte()
+        {
+            if (readPos >= readCount)
+            {
+                readCount = base.Read(readBuffer, 0, Math.Clamp(base.BytesToRead, 1, readBuffer.Length));
+                readPos = 0;
+            }
+            return readBuffer[readPos++];
+        }
         string IBTDevice.ReadExisting()        => base.ReadExisting();
         string IBTDevice.ReadLine()            => base.ReadLine();
         void IBTDevice.WriteLine(string text)  => base.WriteLine(text);
         void IBTDevice.Write(string command)   => base.Write(command);
-        void IBTDevice.DiscardInBuffer()       => base.DiscardInBuffer();
+        void IBTDevice.DiscardInBuffer()
+        {
+            readPos = readCount = 0;
+            base.DiscardInBuffer();
+        }
         void IBTDevice.DiscardOutBuffer()      => base.DiscardOutBuffer();
         #endregion
     }
