@@ -99,9 +99,9 @@ namespace JalneLor
         internal string GetPdfName(string suffix = null)
         {
             if (suffix == null)
-                return $"BIA_{Time:yyyy_MM_dd_HH_ss}.pdf";
+                return $"BIA_{Time:yyyy_MM_dd_HH_mm_ss}.pdf";
             else
-                return $"BIA_{suffix}_{Time:yyyy_MM_dd_HH_ss}.pdf";
+                return $"BIA_{suffix}_{Time:yyyy_MM_dd_HH_mm_ss}.pdf";
         }
 
         internal string GetOrCreateQrLinkShort()

@@ -124,9 +124,9 @@ namespace JalneLor
         internal string GetPdfName(string? suffix = null)
         {
             if (suffix == null)
-                return $"HRV_{Time:yyyy_MM_dd_HH_ss}.pdf";
+                return $"HRV_{Time:yyyy_MM_dd_HH_mm_ss}.pdf";
             else
-                return $"HRV_{suffix}_{Time:yyyy_MM_dd_HH_ss}.pdf";
+                return $"HRV_{suffix}_{Time:yyyy_MM_dd_HH_mm_ss}.pdf";
         }
     }
 }

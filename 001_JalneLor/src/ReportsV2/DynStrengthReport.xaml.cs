@@ -32,7 +32,7 @@ namespace JalneLor.ReportsV2
             txtCompanyDetails.Text = $"{HCName}\n\n{hcAdresa}";
 
             // Parameters
-            txtParamHand.Text = Results.Hand == Err.LEFT ? "Levá" : "Pravá";
+            txtParamHand.Text = Results.Hand == DynHand.Left ? "Levá" : "Pravá";
             txtParamHandle.Text = $"{Results.HandlePositionMm} mm";
             txtParamCycles.Text = $"{Results.Cycles?.Count ?? 0}";
             txtParamDuration.Text = $"{Results.TotalDurationSec:F1} s";

@@ -67,7 +67,7 @@ public partial class HrvReport : UserControl
         // HR
 
         seriesHR.InterpolationAlgorithm = OxyPlot.InterpolationAlgorithms.CanonicalSpline;
-        seriesHR.ItemsSource = s.HeartBeats.Select(x => new DataPoint(x.Position / 1000, x.iHR)).ToList();
+        seriesHR.ItemsSource = s.HeartBeats.Select(x => new DataPoint(x.Position / 1000.0, x.iHR)).ToList();
         pAxisY2.Minimum = s.HeartBeats.Min(x => x.iHR) * 0.9;
         pAxisY2.Maximum = s.HeartBeats.Max(x => x.iHR) * 1.1;
 

@@ -37,7 +37,7 @@ public partial class HrvReport2D : UserControl
 
         #region Heart Variables
         this.txtHR.Text = $"{s?.HR:F0} tepů/min";
-        if (s?.Quality is not null && s.Quality.Verdict != Analysis.SignalQuality.Verdict.Good)
+        if (s?.Quality is not null && s.Quality.Verdict != Analysis.Ecg.EcgVerdict.Ok)
         {
             this.txtQuality.Text = $"Kvalita signálu: {s.Quality.VerdictText}" + (s.Quality.Reasons.Count > 0 ? $" — {string.Join(", ", s.Quality.Reasons)}" : "");
             this.txtQuality.Visibility = System.Windows.Visibility.Visible;
@@ -57,11 +57,11 @@ public partial class HrvReport2D : UserControl
         this.seriesScatter.ItemsSource = heartData.points;
         this.seriesCenterline.ItemsSource = new List<OxyPlot.DataPoint>()
         {
-            new OxyPlot.DataPoint(heartData.min, heartData.min),
-            new OxyPlot.DataPoint(heartData.max, heartData.max)
+            new OxyPlot.DataPoint(heartData.minX, heartData.minX),
+            new OxyPlot.DataPoint(heartData.maxX, heartData.maxX)
         };
-        this.pAxisX.Minimum = this.pAxisY.Minimum = heartData.min;
-        this.pAxisX.Maximum = this.pAxisY.Maximum = heartData.max;
+        this.pAxisX.Minimum = this.pAxisY.Minimum = heartData.minX;
+        this.pAxisX.Maximum = this.pAxisY.Maximum = heartData.maxX;
 
         this.seriesLF.ItemsSource = new List<OxyPlot.Series.BarItem>()
         {
@@ -78,8 +78,8 @@ public partial class HrvReport2D : UserControl
         this.seriesLF2.InterpolationAlgorithm = OxyPlot.InterpolationAlgorithms.CanonicalSpline;
         this.seriesHF2.InterpolationAlgorithm = OxyPlot.InterpolationAlgorithms.CanonicalSpline;
         var spectral = BTHrvSpectral.GetSpectrogram(s.GetHeatMap(), s);
-        this.seriesLF2.ItemsSource = spectral.lf;
-        this.seriesHF2.ItemsSource = spectral.hf;
+        this.seriesLF2.ItemsSource = spectral.Lf;
+        this.seriesHF2.ItemsSource = spectral.Hf;
 
         this.plot_Poincare.InvalidatePlot(true);
         this.plot_HR.InvalidatePlot(true);

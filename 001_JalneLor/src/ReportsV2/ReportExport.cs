@@ -63,7 +63,7 @@ public static class ReportExport
         internal static void SavePdf(Control report, string path, PageOrientation orientation)
         {
             // Convert the report's XPS to PDF and write it directly to disk.
-            byte[] content = BaseReportXPS.GetXPS(report, orientation);
+            byte[] content = File.ReadAllBytes(BaseReportXPS.GetXPS(report, orientation));
 
             var dir = Path.GetDirectoryName(Path.GetFullPath(path));
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);

@@ -1,6 +1,5 @@
 using JalneLor.Analysis;
 using JalneLor.Helpers;
-using JalneLor.Localization;
 using JalneLor.Model;
 using JalneLor.ReportsV2;
 using System;
@@ -12,7 +11,6 @@ using System.Windows.Documents;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Xps.Packaging;
-using static JalneLor.Windows.NutritionReport;
 
 namespace JalneLor.Windows
 {

@@ -1,6 +1,5 @@
 using JalneLor.Analysis;
 using JalneLor.Device;
-using JalneLor.Properties;
 using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;

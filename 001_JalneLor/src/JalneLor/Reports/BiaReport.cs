@@ -1,7 +1,6 @@
 using MathNet.Numerics.Distributions;
 using JalneLor.Analysis;
 using JalneLor.Device;
-using JalneLor.Import;
 using JalneLor.Model;
 using System.Data.SqlTypes;
 using System.Threading.Tasks;

@@ -1,6 +1,5 @@
 using JalneLor.Analysis;
 using JalneLor.Device;
-using JalneLor.Import;
 using JalneLor.Model;
 using System.Data.SqlTypes;
 using System.Threading.Tasks;

@@ -51,12 +51,12 @@ namespace JalneLor.ReportsV2
                 figWater.Range = "";
 
             if (min_norm_fat != 0 && max_norm_fat != 0)
-                figFat.Range = $"({min_norm_fat:F0} % - {max_norm_fat:F0}) %";
+                figFat.Range = $"({min_norm_fat:F0} % - {max_norm_fat:F0} %)";
             else
                 figFat.Range = "";
 
             if (min_norm_muscle != 0 && max_norm_muscle != 0)
-                figMuscle.Range = $"({min_norm_muscle:F0} % - {max_norm_muscle:F0}) %";
+                figMuscle.Range = $"({min_norm_muscle:F0} % - {max_norm_muscle:F0} %)";
             else
                 figMuscle.Range = "";
 

@@ -168,8 +168,8 @@ namespace JalneLor.ReportsV2
             {
                 double totalTime = Results.EnduranceTimeSec;
                 double windowPct = Results.TargetWindowPct > 0 ? Results.TargetWindowPct : 5.0;
-                double bandMin = Results.TargetForceKg * (1.0 - windowPct / 100.0);
-                double bandMax = Results.TargetForceKg * (1.0 + windowPct / 100.0);
+                double bandMin = Results.TargetForceKg - Results.MvcForceKg * windowPct / 100.0;
+                double bandMax = Results.TargetForceKg + Results.MvcForceKg * windowPct / 100.0;
 
                 var bandArea = new AreaSeries
                 {

@@ -342,7 +342,7 @@ namespace JalneLor.ReportsV2.Combined
             if (en.Profile != null && en.Profile.Count > 1)
             {
                 double t0 = en.Profile.Last().T;
-                double w = en.TargetKg * (en.TargetWindowPct > 0 ? en.TargetWindowPct : 5) / 100.0;
+                double w = en.MvcKg * (en.TargetWindowPct > 0 ? en.TargetWindowPct : 5) / 100.0;
 
                 // zelené pásmo cílové síly: ± okno (výchozí 5 %) kolem cíle
                 var band = new AreaSeries

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using JalneLor.Analysis;
+using JalneLor.Device;
 using JalneLor.Model;
 
 namespace JalneLor.ReportsV2.Combined

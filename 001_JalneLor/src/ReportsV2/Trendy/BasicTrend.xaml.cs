@@ -40,7 +40,7 @@ namespace JalneLor.ReportsV2.Trendy
                     .Where( x => x != null )
                     .ToList( )
                     .Select( x => ( x, x.GetBiaResults( ) ) )
-                    .Take( 20 )
+                    .TakeLast( 20 )
                     .ToList( );
                 if ( sessions.Count( x => x.Item2 != null ) < 2 ) { return; }
                 var maxWeight = sessions.Select( x => ( x.Item1, x.Item2.Weight ) ).Max( x => x.Item2 );

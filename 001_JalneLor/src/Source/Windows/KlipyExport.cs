@@ -1,11 +1,8 @@
 using ClosedXML.Excel;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Microsoft.EntityFrameworkCore;
-using JalneLor.Analysis.Supplements.PatientSDNN;
 using JalneLor.Components;
 using JalneLor.Device;
-using JalneLor.Device.EcoChecker;
-using JalneLor.Exports;
 using JalneLor.Helpers;
 using JalneLor.Model;
 using JalneLor.Windows;

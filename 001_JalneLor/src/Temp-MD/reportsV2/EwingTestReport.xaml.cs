@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using JalneLor.Analysis;
-using JalneLor.Configuration;
 using JalneLor.Model;
 using OxyPlot;
 using OxyPlot.Series;

@@ -30,7 +30,7 @@ namespace JalneLor.ReportsV2.Trendy
             {
 
                 txtDate.Text = DateTime.Now.ToString("dd. MMMM yyyy");
-                txtClient.Text = Client?.PrivateData?.Identifier;
+                txtClient.Text = Model.Sessions.Client?.PrivateData?.Identifier;
                 var name = Model.DBSettings.GetKey("PNAME");
                 var address = Model.DBSettings.GetKey("PADRESA");
                 var logo = Model.DBSettings.GetImage("LOGO");
@@ -47,7 +47,7 @@ namespace JalneLor.ReportsV2.Trendy
                         .Select(x => x.BIAs.Where(y => !y.Smazano).OrderByDescending(y => y.Priority).FirstOrDefault())
                         .Where(x => x != null)
                         .ToList()
-                        .Select(x => (x, x.GetBiaResults())).Take(20).ToList();
+                        .Select(x => (x, x.GetBiaResults())).TakeLast(20).ToList();
 
                     if (bioz.Count(x => x.Item2 != null) < 2)
                         return;

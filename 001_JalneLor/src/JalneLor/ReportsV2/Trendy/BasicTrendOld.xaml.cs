@@ -1,10 +1,8 @@
 using JalneLor.Analysis;
-using JalneLor.ChartsWpf;
 using JalneLor.Device;
 using JalneLor.Model;
 using OxyPlot;
 using OxyPlot.Axes;
-using OxyPlot.Wpf;
 using System.Windows.Controls;
 
 namespace JalneLor.ReportsV2.Trendy;

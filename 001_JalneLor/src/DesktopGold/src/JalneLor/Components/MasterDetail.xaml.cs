@@ -628,7 +628,7 @@ namespace JalneLor.Components
                     {
                         var date = DateTime.Now;
                         PdfReport.ShowReport(new BasicTrend(Sessions.Client?.Id ?? 0), 
-                            PageOrientation.Portrait, $"TREND_{date:yyyy_MM_dd_HH_ss}.pdf");
+                            PageOrientation.Portrait, $"TREND_{date:yyyy_MM_dd_HH_mm_ss}.pdf");
                     }
                 }
             }
@@ -647,7 +647,7 @@ namespace JalneLor.Components
                     {
                         var date = DateTime.Now;
                         PdfReport.ShowReport(new AdvTrend(Sessions.Client?.Id ?? 0), 
-                            PageOrientation.Portrait, $"TREND2_{date:yyyy_MM_dd_HH_ss}.pdf");
+                            PageOrientation.Portrait, $"TREND2_{date:yyyy_MM_dd_HH_mm_ss}.pdf");
                     }
                 }
             }
@@ -715,7 +715,7 @@ namespace JalneLor.Components
                 PdfReport.ShowReport(
                     new CombinedReport(data, qr, DBSettings.GetImage("LOGO"), Sessions.GetClientInfo()),
                     PageOrientation.Portrait,
-                    $"SOUHRN_{session.Date:yyyy_MM_dd_HH_ss}.pdf");
+                    $"SOUHRN_{session.Date:yyyy_MM_dd_HH_mm_ss}.pdf");
 
                 if (link == null)
                 {
