@@ -52,6 +52,9 @@ namespace JalneLor
 
         public Session Session { get; set; }
 
+        private static string QrShortUrl => Model.DBSettings.GetKey("QR_SHORT_URL") ?? "https://r.reports.example/";
+        private static string QrUrl => Model.DBSettings.GetKey("QR_URL") ?? "https://report.reports.example/r.php";
+
         internal BIADataResults GetBiaResults()
         {
             try
@@ -135,7 +138,7 @@ namespace JalneLor
                     resultIdBase32 = Base32.Encode(fullKeyData, false);
                 }
 
-                Url generator = new Url("https://r.reports.example/" + resultIdBase32);
+                Url generator = new Url(QrShortUrl + resultIdBase32);
                 entry.QR = QR = generator.ToString();
                 db.SaveChanges();
                 return QR;
@@ -154,7 +157,7 @@ namespace JalneLor
                 var resultId = BTServer.Upload(this, GetBiaResults(), key);
                 if (resultId == 0)
                     return "";
-                Url generator = new Url($"https://report.reports.example/r.php?id={resultId}&k={key}");
+                Url generator = new Url($"{QrUrl}?id={resultId}&k={key}");
                 entry.QR = QR = generator.ToString();
                 db.SaveChanges();
                 return QR;

@@ -18,6 +18,7 @@ namespace JalneLor.Updater
         private static readonly HttpClient httpClient = new HttpClient();
         private static readonly string appFolder = BTModel.AppDataFolder();
         public static bool NewVersion = false;
+        private static string UpdateUrl => Model.DBSettings.GetKey("UPDATE_URL") ?? "https://updates.example/updates/";
 
         internal static void CheckUpdate()
         {
@@ -46,7 +47,7 @@ namespace JalneLor.Updater
                 try
                 {
                     Version versionApp = new(Version);
-                    string[] setup = httpClient.GetStringAsync("https://updates.example/updates/version.txt").GetAwaiter().GetResult().Split(' ');
+                    string[] setup = httpClient.GetStringAsync(UpdateUrl + "version.txt").GetAwaiter().GetResult().Split(' ');
                     Version versionUpdate = new(setup[0]);
                     signature = Convert.FromBase64String(setup[1]);
 
@@ -74,7 +75,7 @@ namespace JalneLor.Updater
 
                             try
                             {
-                                byte[] update = await httpClient.GetByteArrayAsync("https://updates.example/updates/bodytest.exe");
+                                byte[] update = await httpClient.GetByteArrayAsync(UpdateUrl + "bodytest.exe");
 
                                 if (rsa.VerifyData(update, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
                                 {

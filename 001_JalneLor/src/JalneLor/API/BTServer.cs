@@ -11,6 +11,7 @@ namespace JalneLor.API
     internal class BTServer
     {
         private static readonly HttpClient client = new HttpClient();
+        private static string UploadUrl => Model.DBSettings.GetKey("RESULTS_URL") ?? "https://api.results-service.example/results/upload";
 
         internal static int Upload(BIAMeasurement m, BIADataResults r, string dbKey)
         {
@@ -27,7 +28,7 @@ namespace JalneLor.API
                     Token = "YOUR_API_TOKEN",
                 };
 
-                var response = client.PostAsJsonAsync("https://api.results-service.example/results/upload", payload).GetAwaiter().GetResult();
+                var response = client.PostAsJsonAsync(UploadUrl, payload).GetAwaiter().GetResult();
 
                 // Check if the request was successful
                 if (response.IsSuccessStatusCode)
