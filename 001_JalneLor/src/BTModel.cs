@@ -333,8 +333,7 @@ namespace JalneLor
             bool isControl = Keyboard.Modifiers == ModifierKeys.Control;
             bool isShift = (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift;
             bool isAltControl = (Keyboard.Modifiers & (ModifierKeys.Control | ModifierKeys.Shift)) == (ModifierKeys.Control | ModifierKeys.Shift);
-            string rnd = Path.Combine(BTModel.AppDataFolder(), "key.txt");
-            if (File.Exists(rnd) && File.ReadAllText(rnd) == "a644dd47-8b7b-45b5-8ada-02e4a99e668b")
+            if (BTModel.IsDeveloper())
             {
                 if (e.Key == Key.D && isAlt) // CTRL+D
                 {

@@ -14,6 +14,13 @@ namespace JalneLor
         }
 
         // the copy of the local database that the online backup uploads
+        // developer mode (MainWindow's hidden tools, the device test's new reference): key.txt in the data folder holds the key
+        internal static bool IsDeveloper()
+        {
+            string key = Path.Combine(AppDataFolder(), "key.txt");
+            return File.Exists(key) && File.ReadAllText(key) == "a644dd47-8b7b-45b5-8ada-02e4a99e668b";
+        }
+
         internal static string GetBackupDBLocation() => Path.Combine(AppDataFolder(), "backup", "bt.db");
 
         // copies the local database aside once a day

@@ -83,7 +83,7 @@ namespace JalneLor.Components
                 Orientation = Orientation.Horizontal,
                 HorizontalAlignment = HorizontalAlignment.Right
             };
-            var handText = MakeText(_results.Hand == JalneLor.Device.Hand.Left ? "L" : "P", 12, FontWeights.Normal, ColorFromHex("#999999"));
+            var handText = MakeText(_results.Hand == JalneLor.DynHand.Left ? "L" : "P", 12, FontWeights.Normal, ColorFromHex("#999999"));
             headerRight.Children.Add(handText);
             var dateText = MakeText(_measurement.Time.ToString("d.M.yyyy HH:mm"), 12, FontWeights.Normal, ColorFromHex("#999999"), new Thickness(8, 0, 0, 0));
             headerRight.Children.Add(dateText);
@@ -209,7 +209,7 @@ namespace JalneLor.Components
                 Orientation = Orientation.Horizontal,
                 HorizontalAlignment = HorizontalAlignment.Right
             };
-            var handText2 = MakeText(_results.Hand == JalneLor.Device.Hand.Left ? "L" : "P", 12, FontWeights.Normal, ColorFromHex("#999999"));
+            var handText2 = MakeText(_results.Hand == JalneLor.DynHand.Left ? "L" : "P", 12, FontWeights.Normal, ColorFromHex("#999999"));
             headerRight.Children.Add(handText2);
             var dateText2 = MakeText(_measurement.Time.ToString("d.M.yyyy HH:mm"), 12, FontWeights.Normal, ColorFromHex("#999999"), new Thickness(8, 0, 0, 0));
             headerRight.Children.Add(dateText2);

@@ -39,6 +39,9 @@ namespace MaterialDesign.Icons
         [IconFontName("fan")]
         Fan,
 
+        [IconFontName("heart-pulse")]
+        HeartPulse,
+
         [IconFontName("help-circle-outline")]
         HelpCircleOutline,
 
@@ -48,11 +51,17 @@ namespace MaterialDesign.Icons
         [IconFontName("lungs")]
         Lungs,
 
+        [IconFontName("metronome")]
+        Metronome,
+
         [IconFontName("plus")]
         Plus,
 
         [IconFontName("pulse")]
         Pulse,
+
+        [IconFontName("sine-wave")]
+        SineWave,
 
         [IconFontName("stop")]
         Stop,

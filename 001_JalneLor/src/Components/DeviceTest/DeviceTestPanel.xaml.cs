@@ -16,6 +16,9 @@ using OxyPlot.Annotations;
 using JalneLor.Device;
 using JalneLor.Analysis.DeviceTest;
 using JalneLor.ReportsV2;
+using FontWeights = System.Windows.FontWeights;
+using HorizontalAlignment = System.Windows.HorizontalAlignment;
+using VerticalAlignment = System.Windows.VerticalAlignment;
 
 namespace JalneLor.Components.DeviceTest;
 
@@ -86,8 +89,7 @@ public partial class DeviceTestPanel : UserControl
         {
             try
             {
-                var p = System.IO.Path.Combine(BTModel.AppDataFolder(), "key.txt");
-                return System.IO.File.Exists(p) && System.IO.File.ReadAllText(p) == "<DEVELOPER-KEY>";
+                return BTModel.IsDeveloper();
             }
             catch { return false; }
         }

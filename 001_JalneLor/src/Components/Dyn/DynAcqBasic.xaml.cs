@@ -4,22 +4,14 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
-using JalneLor.Dat;
 using JalneLor.Device;
-using JalneLor.Dialogy.DlgMess;
-using static JalneLor.Globals;
 using Microsoft.CognitiveServices.Speech;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Internal;
 using Microsoft.Extensions.DependencyInjection;
-using JalneLor.Components.Diag;
-using JalneLor.Components.Edit;
-using JalneLor.RespirHercek;
 using JalneLor.Services;
-using JalneLor.Serweb;
 using OxyPlot;
 using OxyPlot.Wpf;
-using Syncfusion.Pdf.Parsing;
 
 namespace JalneLor.Components.Dyn
 {

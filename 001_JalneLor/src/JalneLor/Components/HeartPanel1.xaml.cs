@@ -15,6 +15,7 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
 using System.Printing;
+using PageOrientation = System.Printing.PageOrientation;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.JavaScript;
 using System.Runtime.InteropServices.Marshalling;

@@ -52,7 +52,7 @@ namespace JalneLor.Device
             return previewECGd;
         }
 
-        public static IEnumerable<DataPoint> GetPPGPreview(HRVPlacement placement, bool filtered, bool invert = false)
+        public static IEnumerable<DataPoint> GetPPGPreview(HRVPlacement placement, bool filtered = false, bool invert = false)
         {
             double[] data = filtered ? previewPPG2.GetBuffer() : previewPPG.GetBuffer();
             double min = double.MaxValue;

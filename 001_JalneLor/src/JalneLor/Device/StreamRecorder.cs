@@ -24,7 +24,7 @@ namespace JalneLor.Device
             PacketsPPG = rPPG.PacketNumbers;
             Events = new List<HRVEvent>();
             RecEnd = DateTime.Now;
-            Firmware = BTDevice.device.Version;
+            Firmware = BTDevice.device?.Version ?? "offline";
         }
 
         public BTRawData(StreamRecorder rECG, StreamRecorder rPPG, string type = null)

@@ -1,5 +1,5 @@
 using MaterialDesignThemes.Wpf;
-using JalneLor.Analysis.BiaPlausibility;
+using static JalneLor.Analysis.BiaPlausibility;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;

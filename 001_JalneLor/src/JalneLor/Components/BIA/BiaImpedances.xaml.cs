@@ -1,4 +1,5 @@
-using JalneLor.Analysis.BiaPlausibility;
+using JalneLor.Analysis;
+using static JalneLor.Analysis.BiaPlausibility;
 using JalneLor.Device;
 using OxyPlot;
 using OxyPlot.Wpf;

@@ -1,6 +1,5 @@
 using MaterialDesignThemes.Wpf;
 using JalneLor.Device;
-using JalneLor.Installer.Dialogs;
 using JalneLor.Speech;
 using OxyPlot.Axes;
 using System;

@@ -70,7 +70,7 @@ namespace JalneLor.Components.PPG
                 }
             }
 
-            seriesPPG.ItemsSource = BTDevice.GetPPGPreview(HRVPlacement.PPG, removeMean: true); ;
+            seriesPPG.ItemsSource = BTDevice.GetPPGPreview(HRVPlacement.PPG, filtered: true); ;
             seriesPPG.Visibility = Visibility.Visible;
             NoSignal = !BTDevice.HasPPGsignal;
             PoorSignal = BTDevice.HasPoorConnection;

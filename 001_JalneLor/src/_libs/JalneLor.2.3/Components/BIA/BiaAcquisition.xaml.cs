@@ -1,7 +1,6 @@
 using JalneLor.Analysis;
 using JalneLor.Device;
 using JalneLor.Model;
-using JalneLor.Properties;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;

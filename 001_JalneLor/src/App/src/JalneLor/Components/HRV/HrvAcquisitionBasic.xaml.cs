@@ -3,7 +3,6 @@ using JalneLor.Analysis;
 using JalneLor.Analysis.Ecg;
 using JalneLor.Device;
 using JalneLor.Model;
-using JalneLor.Settings;
 using JalneLor.Speech;
 using OxyPlot;
 using OxyPlot.Series;

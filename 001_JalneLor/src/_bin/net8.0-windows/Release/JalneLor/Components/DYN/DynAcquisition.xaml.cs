@@ -6,7 +6,6 @@ using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using OxyPlot.Series;
-using OxyPlot.Wpf;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,6 +15,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using FontWeights = System.Windows.FontWeights;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
+using VerticalAlignment = System.Windows.VerticalAlignment;
 
 namespace JalneLor.Components.DYN
 {
@@ -190,13 +190,13 @@ namespace JalneLor.Components.DYN
 
         // ==================== Chart Updates ====================
 
-        private void UpdateRealtimeChart(PlotView view, PlotModel model, LineSeries series, DataPoint[] points, double windowSec)
+        private void UpdateRealtimeChart(OxyPlot.Wpf.PlotView view, PlotModel model, LineSeries series, DataPoint[] points, double windowSec)
         {
             if (model == null) return;
             var history = DynForceService.ForceHistory;
             if (history.Count == 0) return;
 
-            double latestT = history[^1].timeSec;
+            double latestT = history[^1].Time;
             double windowStart = Math.Max(0, latestT - windowSec);
 
             int count = 0;
@@ -563,11 +563,11 @@ namespace JalneLor.Components.DYN
 
                 case DynTestPhase.CYCLE_REST:
                     var cycleResult = DynForceService.EndGripPhase();
-                    AddMarker(DynEventType.GripEnd, $"GRIP_END_{_cycleIndex}", intVal: _cycleIndex, dblVal: cycleResult.peakKg);
-                    _cycleResults.Add((_cycleIndex, cycleResult.peakKg));
+                    AddMarker(DynEventType.GripEnd, $"GRIP_END_{_cycleIndex}", intVal: _cycleIndex, dblVal: cycleResult.peak);
+                    _cycleResults.Add((_cycleIndex, cycleResult.peak));
                     TTS.SpeakFaF("dyn_uvolnete");
                     UpdateSemaphore(Color.FromRgb(0xF5, 0xF5, 0xF5),
-                        $"Cyklus {_cycleIndex}: {cycleResult.peakKg:F1} kg", "Odpočinek", darkText: true);
+                        $"Cyklus {_cycleIndex}: {cycleResult.peak:F1} kg", "Odpočinek", darkText: true);
                     UpdateCycleProgress();
                     break;
 
@@ -589,9 +589,9 @@ namespace JalneLor.Components.DYN
                 case DynTestPhase.MVC_REST:
                     var mvcResult = DynForceService.EndGripPhase();
                     int attempt = _mvcAttempts.Count + 1;
-                    AddMarker(DynEventType.MvcAttempt, $"MVC_{attempt}", intVal: attempt, dblVal: mvcResult.peakKg);
+                    AddMarker(DynEventType.MvcAttempt, $"MVC_{attempt}", intVal: attempt, dblVal: mvcResult.peak);
 
-                    if (mvcResult.peakKg < 2.0)
+                    if (mvcResult.peak < 2.0)
                     {
                         TTS.SpeakFaF("dyn_sila_nizka");
                         _mvcFailCount++;
@@ -599,11 +599,11 @@ namespace JalneLor.Components.DYN
                     }
                     else
                     {
-                        _mvcAttempts.Add(mvcResult.peakKg);
+                        _mvcAttempts.Add(mvcResult.peak);
                         TTS.SpeakFaF("dyn_uvolnete");
                     }
                     UpdateSemaphore(Color.FromRgb(0xF5, 0xF5, 0xF5),
-                        $"Pokus: {mvcResult.peakKg:F1} kg", "Odpočinek", darkText: true);
+                        $"Pokus: {mvcResult.peak:F1} kg", "Odpočinek", darkText: true);
                     break;
 
                 case DynTestPhase.MVC_CONFIRM:
@@ -648,8 +648,8 @@ namespace JalneLor.Components.DYN
                     if (DynForceService.IsGripActive)
                     {
                         var lastGrip = DynForceService.EndGripPhase();
-                        AddMarker(DynEventType.GripEnd, $"GRIP_END_{_cycleIndex}", intVal: _cycleIndex, dblVal: lastGrip.peakKg);
-                        _cycleResults.Add((_cycleIndex, lastGrip.peakKg));
+                        AddMarker(DynEventType.GripEnd, $"GRIP_END_{_cycleIndex}", intVal: _cycleIndex, dblVal: lastGrip.peak);
+                        _cycleResults.Add((_cycleIndex, lastGrip.peak));
                     }
                     AddMarker(DynEventType.TestEnd, "STRENGTH_COMPLETE");
                     TTS.SpeakFaF("dyn_test_dokoncen");
