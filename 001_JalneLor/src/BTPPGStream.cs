@@ -176,7 +176,7 @@ namespace JalneLor.Analysis
                 }
             }
 
-            ebc = 1.0 / iebc;
+            ebc = iebc > 0 ? 1.0 / iebc : 0; // plochý záznam nemá dýchací složku (∞ nejde uložit)
 
             MathNet.Numerics.IntegralTransforms.Fourier.Inverse(complexData, MathNet.Numerics.IntegralTransforms.FourierOptions.Matlab);
 

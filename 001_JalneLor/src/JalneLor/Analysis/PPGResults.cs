@@ -30,7 +30,7 @@ namespace JalneLor.Analysis
 
                 var ppgReport = await BTPpgTest.Create(trY, session);
 
-                return ppgReport.Results;
+                return ppgReport?.Results;
             }
             return null;
         }
