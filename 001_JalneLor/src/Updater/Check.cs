@@ -31,6 +31,7 @@ namespace JalneLor.Updater
             string updateFolder = Path.Combine(appFolder, "update");
             Directory.CreateDirectory(updateFolder);
             string updateApp = Path.Combine(updateFolder, "bodytest.exe");
+            string updateUrl = Model.DBSettings.GetKey("UPDATE_URL") ?? "https://updates.example/updates/";
 
 
 
@@ -46,7 +47,7 @@ namespace JalneLor.Updater
                 try
                 {
                     Version versionApp = new(Version);
-                    string[] setup = httpClient.GetStringAsync("https://updates.example/updates/version.txt").GetAwaiter().GetResult().Split(' ');
+                    string[] setup = httpClient.GetStringAsync(updateUrl + "version.txt").GetAwaiter().GetResult().Split(' ');
                     Version versionUpdate = new(setup[0]);
                     signature = Convert.FromBase64String(setup[1]);
 
@@ -74,7 +75,7 @@ namespace JalneLor.Updater
 
                             try
                             {
-                                byte[] update = await httpClient.GetByteArrayAsync("https://updates.example/updates/bodytest.exe");
+                                byte[] update = await httpClient.GetByteArrayAsync(updateUrl + "bodytest.exe");
 
                                 if (rsa.VerifyData(update, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
                                 {

@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using MathNet.Numerics;
 using Microsoft.EntityFrameworkCore;
 using JalneLor.Crypto;
 using JalneLor.Helpers;
