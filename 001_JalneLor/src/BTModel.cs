@@ -123,8 +123,13 @@ namespace JalneLor
                 {
                     MessageBox.Show($"Kritická chyba při přístupu k pluginu: {ex1}", "Chyba", MessageBoxButton.OK, MessageBoxImage.Error);
                     Application.Current.Shutdown(-1);
+                    return;
                 }
                 BTMonitor.StartMonitor(this);
+                // private mode: the clients are shown once the password is given
+                paswordInput.ShowPrompt(this);
+                while (paswordInput.Visibility == Visibility.Visible)
+                    await Task.Delay(200);
                 await Clients.RefreshAsync(listBoxClients, cmbClientGroup);
                 Clients.Unlock();
                 Dialogs.RegisterGrid(dialogGrid);
@@ -323,7 +328,8 @@ namespace JalneLor
         }
 
         private void menuAbout_Click(object sender, RoutedEventArgs e)
-        {            
+        {
+            MessageBox.Show($"alsarex BodyTest\nVerze {Updater.Check.Version}", "O programu", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
@@ -493,7 +499,7 @@ namespace JalneLor
 
         private void menuBasicTrend_Click(object sender, RoutedEventArgs e)
         {
-
+            MasterDetail.btnPrint_Click(sender, e);
         }
 
         private async void menuShareC_Click(object sender, RoutedEventArgs e)

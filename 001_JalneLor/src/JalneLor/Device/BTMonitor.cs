@@ -39,7 +39,7 @@ namespace JalneLor.Device
         // Porty deti v bměici vyhledvac
         static string lastSeenPort = DBSettings.GetKey("COMPORT");
         static string forceCOM = DBSettings.GetKey("FORCECOMPORT");
-        static ConcurrentQueue<string> logBag = new ConcurrentQueue<string>();
+        internal static ConcurrentQueue<string> logBag = new ConcurrentQueue<string>();
         static volatile int retryCnt = 0;
         static DateTime lastRetry = DateTime.Now.AddMinutes(-10);
 

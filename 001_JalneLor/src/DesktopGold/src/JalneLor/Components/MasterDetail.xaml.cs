@@ -618,7 +618,7 @@ namespace JalneLor.Components
             panelBIA.ShowRawCurve();
         }
 
-        private async void btnPrint_Click(object sender, RoutedEventArgs e)
+        internal async void btnPrint_Click(object sender, RoutedEventArgs e)
         {
             try
             {
