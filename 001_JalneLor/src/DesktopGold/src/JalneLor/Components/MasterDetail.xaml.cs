@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using JalneLor.Components.BIA;
 using JalneLor.Components.DYN;
 using JalneLor.Components.HRV;
-using JalneLor.Components.Modals;
 using JalneLor.Device;
 using JalneLor.Helpers;
 using JalneLor.License;
@@ -176,7 +175,7 @@ namespace JalneLor.Components
                     {
                         if (session.HRPs.Where(x => !x.Smazano).GroupBy(x => x.Analysis).Count() > 1)
                         {
-                            var firstMethod = session.HRPs.FirstOrDefault(x => x.Type == HRPType.HRV && (x.Analysis == HRPDefaultAnalysis.HRV || x.Analysis == HRPDefaultAnalysis.HRV5 || x.Analysis == HRPDefaultAnalysis.HRV500));
+                            var firstMethod = session.HRPs.FirstOrDefault(x => x.Type == HRPType.HRV && (x.Analysis == HRPDefaultAnalysis.HRV_SHORT || x.Analysis == HRPDefaultAnalysis.HRV_LONG));
                             var secondMethod = session.HRPs.FirstOrDefault(x => x.Type == HRPType.HRV && x.Analysis == HRPDefaultAnalysis.HRV_Ewing);
                             if (firstMethod != null && secondMethod != null)
                             {
@@ -185,7 +184,7 @@ namespace JalneLor.Components
                             }
                             else
                             {
-                                var firstMethod2 = session.HRPs.FirstOrDefault(x => x.Type == HRPType.HRV && (x.Analysis == HRPDefaultAnalysis.HRV5 || x.Analysis == HRPDefaultAnalysis.HRV500));
+                                var firstMethod2 = session.HRPs.FirstOrDefault(x => x.Type == HRPType.HRV && (x.Analysis == HRPDefaultAnalysis.HRV_SHORT || x.Analysis == HRPDefaultAnalysis.HRV_LONG));
                                 var secondMethod2 = session.HRPs.FirstOrDefault(x => x.Type == HRPType.HRV && x.Analysis == HRPDefaultAnalysis.HRV_L_S_L);
                                 if (firstMethod2 != null && secondMethod2 != null)
                                 {
