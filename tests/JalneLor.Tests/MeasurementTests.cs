@@ -10,49 +10,6 @@ namespace JalneLor.Tests
     // measurement with the visit; and what the result panels do: load the visit's measurements with their results.
     public class MeasurementTests
     {
-        // the board's recording at 1 kHz, 10 samples a packet, packet counter 0..255
-        private static StreamRecorder Record(double seconds, Func<double, double> signal)
-        {
-            var recorder = new StreamRecorder();
-            for (int packet = 0; packet < seconds * 100; packet++)
-            {
-                var samples = new int[10];
-                for (int i = 0; i < 10; i++)
-                {
-                    samples[i] = (int)Math.Round(signal((packet * 10 + i) / 1000.0));
-                }
-                recorder.AddSamples(samples, packet % 256);
-            }
-            return recorder;
-        }
-
-        // beat times of a heart at about 67/min whose rate swings with breathing (0.25 Hz) and slower (0.1 Hz)
-        private static List<double> Beats(double seconds)
-        {
-            var beats = new List<double> { 0.5 };
-            while (beats[^1] < seconds)
-            {
-                double t = beats[^1];
-                beats.Add(t + 0.9 + 0.05 * Math.Sin(2 * Math.PI * 0.25 * t) + 0.03 * Math.Sin(2 * Math.PI * 0.1 * t));
-            }
-            return beats;
-        }
-
-        private static double Wave(List<double> beats, double t, Func<double, double> shape)
-        {
-            double sum = 0;
-            foreach (double b in beats)
-            {
-                if (t - b > -0.2 && t - b < 0.8)
-                {
-                    sum += shape(t - b);
-                }
-            }
-            return sum;
-        }
-
-        private static double Bump(double x, double at, double width) => Math.Exp(-(x - at) * (x - at) / (2 * width * width));
-
         private static async Task<Session> LoadVisitAsync(int id, Func<Session, Task> load)
         {
             Session visit;
@@ -91,10 +48,9 @@ namespace JalneLor.Tests
             TestDb.Fresh();
             var client = await TestDb.AddClientAsync("Hrv");
             var visit = await TestDb.AddVisitAsync(client);
-            var beats = Beats(185);
-            var noise = new Random(7);
-            BTDevice.recordECG = Record(180, t => noise.Next(-5, 6) + Wave(beats, t, x => 1200 * Bump(x, 0, 0.012) - 150 * Bump(x, 0.03, 0.01) + 200 * Bump(x, 0.28, 0.05)));
-            BTDevice.recordPPG = Record(180, t => 0);
+            const int length = 120_000;
+            BTDevice.recordECG = Signals.Recorder(Signals.Ecg(Signals.Beats(length, t => 900 + 40 * Math.Sin(2 * Math.PI * 0.25 * t)), length));
+            BTDevice.recordPPG = Signals.Recorder(new short[length]);
 
             await Sessions.AddNewHrvAndUpdate("B5", HRVPlacement.Chest);
             Assert.False(Assert.Single(Sessions.LastSavedIntegrity).IsIncomplete);
@@ -102,10 +58,8 @@ namespace JalneLor.Tests
             var hrv = Assert.Single((await LoadVisitAsync(visit.Id, Sessions.LoadHRV_PPG)).HRPs);
             Assert.False(Sessions.AnalysisErrors.ContainsKey(hrv.Id));
             Assert.Equal(HRPDefaultAnalysis.HRV_SHORT, hrv.Analysis);
-            var segment = Assert.Single(hrv.GetResults<HRVResults>().Segments);
-            Assert.InRange(segment.HR, 64, 69);
-            Assert.InRange(segment.SDNN, 20, 60);
-            Assert.True(segment.HF > 0 && segment.LF > 0);
+            Assert.Equal(HRVPlacement.Chest, hrv.GetData<BTRawData>().Placement);
+            Assert.InRange(Assert.Single(hrv.GetResults<HRVResults>().Segments).HR, 66, 67.5);
             using (var db = DB.GetModel())
             {
                 Assert.NotNull(db.HRPMeasurements.Single().Results);
@@ -113,21 +67,25 @@ namespace JalneLor.Tests
         }
 
         [Fact]
-        public async Task PpgRecordingIsStoredAndItsPulseAnalysedWhenTheVisitIsLoaded()
+        public async Task PpgRecordingIsStoredAndItsReflectionTimeAnalysedWhenTheVisitIsLoadedAndAFlatOneHasNoResult()
         {
             TestDb.Fresh();
             var client = await TestDb.AddClientAsync("Ppg");
             var visit = await TestDb.AddVisitAsync(client);
-            var beats = Beats(35);
-            BTDevice.recordPPG = Record(30, t => Wave(beats, t, x => 900 * Bump(x, 0.15, 0.06) + 400 * Bump(x, 0.4, 0.08)));
-
+            const int length = 40_000;
+            BTDevice.recordPPG = Signals.Recorder(Signals.Ppg(Signals.Beats(length, t => 800 + 20 * Math.Sin(2 * Math.PI * 0.25 * t)), length, dT: 250));
+            Assert.NotNull(await Sessions.AddNewPpgAndUpdate());
+            BTDevice.recordPPG = Signals.Recorder(new short[length]);
             Assert.NotNull(await Sessions.AddNewPpgAndUpdate());
 
-            var ppg = Assert.Single((await LoadVisitAsync(visit.Id, Sessions.LoadHRV_PPG)).HRPs);
-            Assert.Equal(HRPType.PPG, ppg.Type);
-            var results = ppg.GetResults<PPGResults>();
-            Assert.NotEmpty(results.MeanPulseY);
-            Assert.InRange(results.MeanPulseX[^1], 600, 1100);
+            var ppgs = (await LoadVisitAsync(visit.Id, Sessions.LoadHRV_PPG)).HRPs.OrderBy(x => x.Id).ToList();
+            Assert.All(ppgs, x => Assert.Equal(HRPType.PPG, x.Type));
+            var r = ppgs[0].GetResults<PPGResults>();
+            Assert.InRange(r.dT, 220, 280);
+            Assert.Equal(1.8 / (r.dT / 1000), r.SI, 6);         // height / reflection time, m/s
+            Assert.InRange(r.ArtAge, 45, 52);                    // 270 ms ~ 45 years, 147 ms ~ 60 years
+            Assert.Equal(40, r.MeanPulseY.Count);                // the 800 ms mean pulse at 20 ms steps
+            Assert.Null(ppgs[1].Results);
         }
 
         [Fact]

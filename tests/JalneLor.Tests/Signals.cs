@@ -61,17 +61,20 @@ namespace JalneLor.Tests
 
         internal static short[] Noise(int length, double sd, int seed = 3) => Finish(new double[length], 0, sd, seed);
 
-        // what the board sends (10 samples a packet, packet counter 0–255) through the program's recorders
+        // what the board sends (10 samples a packet, packet counter 0–255) through the program's recorder
+        internal static StreamRecorder Recorder(short[] signal)
+        {
+            var recorder = new StreamRecorder();
+            for (int p = 0; p * 10 < signal.Length; p++)
+            {
+                recorder.AddSamples(signal.Skip(p * 10).Take(10).Select(v => (int)v).ToArray(), p % 256);
+            }
+            return recorder;
+        }
+
         internal static BTRawData Record(short[] ecg, short[] ppg, string type = null)
         {
-            var recEcg = new StreamRecorder();
-            var recPpg = new StreamRecorder();
-            for (int p = 0; p * 10 < ecg.Length; p++)
-            {
-                recEcg.AddSamples(ecg.Skip(p * 10).Take(10).Select(v => (int)v).ToArray(), p % 256);
-                recPpg.AddSamples(ppg.Skip(p * 10).Take(10).Select(v => (int)v).ToArray(), p % 256);
-            }
-            return new BTRawData(recEcg, recPpg, type) { Placement = HRVPlacement.Hands };
+            return new BTRawData(Recorder(ecg), Recorder(ppg), type) { Placement = HRVPlacement.Hands };
         }
 
         private static double G(double t, double mu, double sigma) => Math.Exp(-(t - mu) * (t - mu) / (2 * sigma * sigma));
