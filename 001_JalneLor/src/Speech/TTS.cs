@@ -117,7 +117,7 @@ namespace JalneLor.Speech
 
         internal static string GetResourceString(string name)
         {
-            using (StreamReader streamReader = new StreamReader(typeof(TTS).Assembly.GetManifestResourceStream("JalneLor.Speech." + name)!))
+            using (StreamReader streamReader = new StreamReader(typeof(MainWindow).Assembly.GetManifestResourceStream("JalneLor.Speech." + name)!))
             {
                 return streamReader.ReadToEnd();
             }

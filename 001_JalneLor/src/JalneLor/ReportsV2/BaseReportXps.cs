@@ -3,7 +3,6 @@ using System.Printing;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using System.Windows.Xps;
 using System.Windows.Xps.Packaging;
 
 namespace JalneLor.ReportsV2
@@ -21,7 +20,7 @@ namespace JalneLor.ReportsV2
             content.Measure(page);
             content.Arrange(new Rect(page));
             content.UpdateLayout();
-            return WriteXps(writer => writer.Write(content, Ticket(orientation)));
+            return GetXPS_File(content, orientation);
         }
 
         /// <summary>Rozdělí dokument na stránky A4 a zapíše ho jako XPS; vrací cestu k souboru.</summary>
@@ -36,7 +35,13 @@ namespace JalneLor.ReportsV2
             }
             DocumentPaginator paginator = content.DocumentPaginator;
             paginator.PageSize = page;
-            return WriteXps(writer => writer.Write(paginator, Ticket(orientation)));
+            string file = Path.GetTempFileName() + ".xps";
+            using (XpsDocument doc = new XpsDocument(file, FileAccess.ReadWrite))
+            {
+                XpsDocument.CreateXpsDocumentWriter(doc).Write(paginator, Ticket(orientation));
+                doc.Close();
+            }
+            return file;
         }
 
         private static Size A4(PageOrientation orientation)
@@ -57,17 +62,6 @@ namespace JalneLor.ReportsV2
                 OutputQuality = OutputQuality.High,
                 TrueTypeFontMode = TrueTypeFontMode.Automatic
             };
-        }
-
-        private static string WriteXps(System.Action<XpsDocumentWriter> write)
-        {
-            string file = Path.GetTempFileName() + ".xps";
-            using (XpsDocument doc = new XpsDocument(file, FileAccess.ReadWrite))
-            {
-                write(XpsDocument.CreateXpsDocumentWriter(doc));
-                doc.Close();
-            }
-            return file;
         }
     }
 }
