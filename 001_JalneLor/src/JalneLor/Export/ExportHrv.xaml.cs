@@ -46,9 +46,9 @@ namespace JalneLor.Export
                 var sessions = await query.ToListAsync();
 
                 if (txtSkupina.Text != "")
-                    query = query.Where(x => x.Client.PrivateData.Category.Contains(txtSkupina.Text));
+                    sessions = sessions.Where(x => x.Client.PrivateData.Category?.Contains(txtSkupina.Text) == true).ToList();
                 if (txtPoznamka.Text != "")
-                    query = query.Where(x => x.Client.PrivateData.Notes.Contains(txtPoznamka.Text));
+                    sessions = sessions.Where(x => x.Client.PrivateData.Notes?.Contains(txtPoznamka.Text) == true).ToList();
                 
                 var headers = "id;klient;skupina;datum;identifikace;";
                 var csv = new StringBuilder();
