@@ -57,6 +57,42 @@ namespace JalneLor.Tests
             Assert.True(higher.Fat > r.Fat);
         }
 
+        // an adult given by the 5 kHz impedances of the arms, legs (left, right) and trunk; 50 and 500 kHz at 0.91 and 0.80
+        private static BIAData Adult(Pohlavi sex, float age, float height, float weight, params double[] z5)
+        {
+            var data = Reference();
+            (data.Sex, data.Age, data.HeightCm, data.WeightKg) = (sex, age, height, weight);
+            var segments = new[] { BiaSegmentName.LeftArm, BiaSegmentName.RightArm, BiaSegmentName.LeftLeg, BiaSegmentName.RightLeg, BiaSegmentName.Trunk };
+            for (int s = 0; s < segments.Length; s++)
+            {
+                data.Segments[segments[s]] = new[] { (5000, 1.0, 6.1), (50000, 0.91, 5.1), (500000, 0.80, 4.1) }
+                    .Select(f => new BiaImpedance { Frequency = f.Item1, Impedance = z5[s] * f.Item2, PhaseAngle = f.Item3 }).ToList();
+            }
+            return data;
+        }
+
+        [Fact]
+        public void AdultsFarFromTheReferenceFollowTheEquationsAndVisceralFatIsAnArea()
+        {
+            foreach (var data in new[] { Adult(Pohlavi.Zena, 61, 158, 71, 330, 325, 300, 305, 28), Adult(Pohlavi.Muz, 24, 191, 86, 240, 236, 215, 212, 19) })
+            {
+                var r = data.Calculate();
+                double h = data.HeightCm, w = data.WeightKg;
+                double At50(BiaSegmentName segment) => data.Segments[segment].Single(x => x.Frequency == 50000).Impedance;
+                // whole-body impedance at 50 kHz: the plug-in's reconstructed arm, leg and trunk
+                double z = (At50(BiaSegmentName.LeftArm) + At50(BiaSegmentName.RightArm)) / 2 * (h * 1.853770571718e-3 + .870421073774778)
+                    + (At50(BiaSegmentName.LeftLeg) + At50(BiaSegmentName.RightLeg)) / 2 * (h * 8.81607782781e-4 + .911869755906015)
+                    + At50(BiaSegmentName.Trunk) * (h * 1.50112755738e-4 + .852948019363272);
+                double tbw = 0.59 * h * h / z + 0.065 * w + 0.04;
+                double vfa = -142 + 187 * 0.9 + 1.94 * w + 0.135 * z + 1.027 * data.Age - 0.97 * h + 7.2 - 1.40 * z / w;
+
+                Assert.InRange(r.TBW, tbw * 0.97, tbw * 1.03);
+                Assert.InRange(r.Fat, (w - tbw / 0.732) * 0.97, (w - tbw / 0.732) * 1.03);
+                // an area in cm²: the equation for men, a constant for women
+                Assert.InRange(r.VisceralFat, data.Sex == Pohlavi.Muz ? vfa * 0.97 : 60, data.Sex == Pohlavi.Muz ? vfa * 1.03 : 60);
+            }
+        }
+
         [Fact]
         public void ClipCorrectionChangesTheResult()
         {
