@@ -60,7 +60,7 @@ namespace JalneLor
                 this.file = file;
             }
 
-            protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder) => optionsBuilder.UseSqlite($"Data Source={file}");
+            protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder) => optionsBuilder.UseSqlite($"Data Source={file};Pooling=False");
         }
 
         private class NetworkModel : BTModelBase

@@ -137,6 +137,7 @@ namespace JalneLor.Tests
         public async Task NetworkDatabaseCodeOpensPostgreSql()
         {
             TestDb.Fresh();
+            DBSettings.SetKey("PNAME", "Pracoviště");
             string database = "bt_test_" + Guid.NewGuid().ToString("N")[..8];
             string connection = (Environment.GetEnvironmentVariable("BT_TEST_POSTGRES") ?? "Host=127.0.0.1;Username=bodytest;Password=bodytest") + ";Database=" + database;
             Environment.SetEnvironmentVariable("NPBTCNN", "POSTGRE:" + connection);
@@ -151,6 +152,8 @@ namespace JalneLor.Tests
                     Assert.Equal("V síti", db.Clients.Single().PrivateData.Identifier);
                 }
                 Assert.Empty(DB.GetLocalModel().Clients);
+                // the settings belong to the workplace: read from the local database, where the Settings window writes them
+                Assert.Equal("Pracoviště", DBSettings.GetKey("PNAME"));
             }
             finally
             {

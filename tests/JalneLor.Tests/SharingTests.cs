@@ -1,5 +1,6 @@
 using System.Net.Http;
 using System.Security.Cryptography;
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using JalneLor.Crypto;
 using JalneLor.Model;
@@ -112,7 +113,7 @@ namespace JalneLor.Tests
         }
 
         [Fact]
-        public async Task OnlineBackupComesBackOnlyWithTheShareCode()
+        public async Task OnlineBackupHoldsTheDataAndComesBackOnlyWithTheShareCode()
         {
             string file = Workplace(NewCode(), "sender");
             await TestDb.AddClientAsync("Zálohovaný");
@@ -125,6 +126,17 @@ namespace JalneLor.Tests
 
             Assert.Equal(content, await DataBlobs.DownloadAsync("backup", path, BTShareAzure.encriptionKeyTxt));
             await Assert.ThrowsAnyAsync<CryptographicException>(() => DataBlobs.DownloadAsync("backup", path, NewCode()));
+
+            // the copy holds the data on its own, without the live database's other files
+            string copy = Path.Combine(TestDb.Root, Guid.NewGuid().ToString("N") + ".db");
+            File.WriteAllBytes(copy, content);
+            using (var db = new SqliteConnection($"Data Source={copy};Pooling=False"))
+            {
+                db.Open();
+                using var query = db.CreateCommand();
+                query.CommandText = "SELECT COUNT(*) FROM Clients";
+                Assert.Equal(1L, query.ExecuteScalar());
+            }
         }
 
         [Fact]

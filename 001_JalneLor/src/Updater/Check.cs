@@ -101,6 +101,7 @@ namespace JalneLor.Updater
                             finally
                             {
                                 Mouse.OverrideCursor = null;
+                                Dialogs.Clear();
                             }
                         }
                     }

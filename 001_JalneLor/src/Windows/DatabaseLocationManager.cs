@@ -20,7 +20,7 @@ namespace JalneLor.Windows
         {
             if (File.Exists(ConfigFile))
                 return JsonSerializer.Deserialize<DbConfig>(File.ReadAllText(ConfigFile));
-            return new DbConfig { DatabaseLocation = Path.Combine(BTModel.AppDataFolder(), "bt.db") };
+            return new DbConfig { DatabaseLocation = GetProgramDataPath() };
         }
 
         internal static void SaveConfiguration(DbConfig config)

@@ -10,7 +10,7 @@ namespace JalneLor.Model
     {
         public static string GetKey(string key)
         {
-            using (var db = DB.GetModel())
+            using (var db = DB.GetLocalModel())
             {
                 return db.Settings.FirstOrDefault(x => x.Key == key)?.Value;
             }
@@ -18,7 +18,7 @@ namespace JalneLor.Model
 
         public static byte[] GetBlob(string key)
         {
-            using (var db = DB.GetModel())
+            using (var db = DB.GetLocalModel())
             {
                 return db.Blobs.FirstOrDefault(x => x.Key == key)?.Value;
             }
@@ -26,7 +26,7 @@ namespace JalneLor.Model
 
         public static async Task<string> GetKeyAsync(string key)
         {
-            using (var db = DB.GetModel())
+            using (var db = DB.GetLocalModel())
             {
                 return (await db.Settings.FirstOrDefaultAsync(x => x.Key == key))?.Value;
             }
@@ -34,7 +34,7 @@ namespace JalneLor.Model
 
         public static BitmapImage GetImage(string key)
         {
-            using (var db = DB.GetModel())
+            using (var db = DB.GetLocalModel())
             {
                 var val = db.Settings.FirstOrDefault(x => x.Key == key)?.Value;
                 if (System.IO.File.Exists(val))
@@ -48,7 +48,7 @@ namespace JalneLor.Model
 
         public static void SetKey(string key, string value)
         {
-            using (var db = DB.GetModel())
+            using (var db = DB.GetLocalModel())
             {
                 var oldValue = db.Settings.FirstOrDefault(x => x.Key == key);
                 if (oldValue == null)
@@ -65,7 +65,7 @@ namespace JalneLor.Model
 
         public static void SetBlob(string key, byte[] value)
         {
-            using (var db = DB.GetModel())
+            using (var db = DB.GetLocalModel())
             {
                 var oldValue = db.Blobs.FirstOrDefault(x => x.Key == key);
                 if (oldValue == null)
@@ -82,7 +82,7 @@ namespace JalneLor.Model
 
         public static async Task SetKeyAsync(string key, string value)
         {
-            using (var db = DB.GetModel())
+            using (var db = DB.GetLocalModel())
             {
                 var oldValue = await db.Settings.FirstOrDefaultAsync(x => x.Key == key);
                 if (oldValue == null)
