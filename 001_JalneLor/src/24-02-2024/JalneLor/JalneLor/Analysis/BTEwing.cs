@@ -122,7 +122,7 @@ namespace JalneLor.Analysis
             s.OtherResults.Add("MV", deep.GetAverageRR());
             s.OtherResults.Add("SD", deep.GetSDRR());
             s.OtherResults.Add("MSSD", deep.GetMSSD());
-            s.OtherResults.Add("CVr-r", ((float)(deep.GetSDRR() / deep.GetMSSD())).EnsureNotNan<float>() * 100);
+            s.OtherResults.Add("CVr-r", ((float)(deep.GetSDRR() / deep.GetAverageRR())).EnsureNotNan<float>() * 100);
             float hrmax = deep.GetMaxHR();
             float hrmin = deep.GetMinHR();
             s.OtherResults.Add("I-E", hrmax - hrmin);
