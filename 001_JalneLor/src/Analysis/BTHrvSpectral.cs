@@ -65,7 +65,7 @@ namespace JalneLor.Analysis
             hf *= FrqStep;
             vlfV *= FrqStep;
             var lfhf = lf / hf;
-            var tp = psd.Sum();
+            var tp = psd.Sum() * FrqStep;
 
             s.HF = hf.EnsureNotNan();
             s.LF = lf.EnsureNotNan();
