@@ -57,6 +57,7 @@ namespace JalneLor.Analysis
 
         private static void GetPsdFromSpectrum(double[,] spcr, double[] psd)
         {
+            if (spcr.GetLength(0) == 0) return;
             for (int i = 4; i < (spcr.GetLength(1) + 4); i++)
             {
                 psd[i] = 0;
@@ -78,7 +79,7 @@ namespace JalneLor.Analysis
 
         private static async Task<double[,]> CalculateSpectrogram(double[] resampled)
         {
-            double[,] data = new double[(resampled.Length - 2048) / MiniWindowOverlap - 1, 36];
+            double[,] data = new double[Math.Max(0, (resampled.Length - 2048) / MiniWindowOverlap - 1), 36];
             double S = 0;
             MathNet.Filtering.Windowing.HammingWindow hW = new MathNet.Filtering.Windowing.HammingWindow
             {
