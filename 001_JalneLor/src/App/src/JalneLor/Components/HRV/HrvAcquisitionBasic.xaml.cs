@@ -591,6 +591,7 @@ namespace JalneLor.Components.HRV
                 btnContinue2.Style = TryFindResource("MaterialDesignRaisedButton") as Style;
                 int oldPhase = ortPhase;
                 ortPhase = 1;
+                ortodata = new List<BTRawData>();
                 Log($"btnContinue2_Click (stop): ortPhase was {oldPhase}, RESET to {ortPhase}.");
 
                 if (analysisTag == "ORT")
