@@ -467,8 +467,11 @@ namespace JalneLor.Analysis
                         }
                     }
 
-                    var maybeClosest = probabilityMap.MaxBy(x => x.second);
-                    ret.C = maybeClosest.time - 0.5;
+                    if (probabilityMap.Count > 0)
+                    {
+                        var maybeClosest = probabilityMap.MaxBy(x => x.second);
+                        ret.C = maybeClosest.time - 0.5;
+                    }
 
                     break;
                 }
