@@ -91,7 +91,7 @@ namespace JalneLor
         internal float GetAge()
         {
             if (PrivateData.Narozen != null)
-                return DateTime.Now.Year - PrivateData.Narozen.Value.Year;
+                return DateTime.Today.Year - PrivateData.Narozen.Value.Year - (DateTime.Today < PrivateData.Narozen.Value.Date.AddYears(DateTime.Today.Year - PrivateData.Narozen.Value.Year) ? 1 : 0);
             return 0;
         }
 
