@@ -99,6 +99,7 @@ namespace JalneLor.Components.Dyn
         {
             if (dt != null && dt.IsEnabled)
                 dt.Stop();
+            dtPlot?.Stop();
             IsRecording = false;
             BTDevice.IsRecording = false;
             BTDevice.StopStreamingData();
