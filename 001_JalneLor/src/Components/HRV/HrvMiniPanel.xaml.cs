@@ -25,8 +25,8 @@ namespace JalneLor.Components.HRV
             double maxSeg = results.MaxHF;
             double maxValue = Math.Max(maxSegment, maxSeg);
 
-            double pLF = s.LF / maxValue;
-            double pHF = s.HF / maxValue;
+            double pLF = (s?.LF ?? 0.0) / maxValue;
+            double pHF = (s?.HF ?? 0.0) / maxValue;
 
             rectLF.Height = pLF * H;
             rectHF.Height = pHF * H;
