@@ -23,6 +23,7 @@ namespace JalneLor.Components
         Session session { get; set; }
         private volatile bool SaveLock = true;
         System.Windows.Threading.DispatcherTimer saveTimer = new System.Windows.Threading.DispatcherTimer();
+        private bool saving;
         public MasterDetail()
         {
             InitializeComponent();
@@ -62,6 +63,13 @@ namespace JalneLor.Components
 
         private async void SaveTimer_Tick(object sender, EventArgs e)
         {
+            saveTimer.Stop();
+            if (saving)
+            {
+                saveTimer.Start();
+                return;
+            }
+            saving = true;
             try
             {
                 if (session != null)
@@ -73,7 +81,7 @@ namespace JalneLor.Components
             }
             finally
             {
-                saveTimer.Stop();
+                saving = false;
             }
 
 
@@ -96,6 +104,19 @@ namespace JalneLor.Components
         }
         internal async Task Refresh(Session s)
         {
+            if (saveTimer.IsEnabled)
+            {
+                saveTimer.Stop();
+                try
+                {
+                    if (session != null)
+                        await Model.Sessions.UpdateAsync(session);
+                }
+                catch (Exception ex)
+                {
+                    Errors.Log(null, ex);
+                }
+            }
             try
             {
                 Model.Sessions.TmpNote = null;
