@@ -56,7 +56,7 @@ namespace JalneLor.Device.DynProto
         };
 
         public (MetaSubtype Subtype, byte Value) MetaInfo =>
-            ((MetaSubtype)(byte)((RawData >> 6) & 0x0F), (byte)(RawData & 0x3F));
+            ((MetaSubtype)(byte)((RawData >> 7) & 0x07), (byte)(RawData & 0x7F));
 
         public (CalState State, byte Value) CalInfo =>
             ((CalState)(byte)((RawData >> 6) & 0x0F), (byte)(RawData & 0x3F));
