@@ -18,6 +18,7 @@ namespace JalneLor.Export
         private ObservableCollection<ExportItem> allItems = new ObservableCollection<ExportItem>();
         private ObservableCollection<ExportItem> filteredItems = new ObservableCollection<ExportItem>();
         private bool isLoadingData = false;
+        private bool reloadRequested = false;
 
         public ExcelExport()
         {
@@ -45,7 +46,11 @@ namespace JalneLor.Export
 
         private async Task LoadDataAsync()
         {
-            if (isLoadingData) return;
+            if (isLoadingData)
+            {
+                reloadRequested = true;
+                return;
+            }
 
             isLoadingData = true;
             Mouse.OverrideCursor = Cursors.Wait;
@@ -88,6 +93,12 @@ namespace JalneLor.Export
             {
                 Mouse.OverrideCursor = null;
                 isLoadingData = false;
+            }
+
+            if (reloadRequested)
+            {
+                reloadRequested = false;
+                await LoadDataAsync();
             }
         }
 
