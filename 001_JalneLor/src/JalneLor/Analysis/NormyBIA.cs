@@ -50,7 +50,9 @@ FAT;F;61;100;22;31";
         {
             using (var stringReader = new StringReader(CSV_with_headers))
             {
-                var config = new CsvConfiguration(System.Globalization.CultureInfo.InvariantCulture)
+                var culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+                culture.NumberFormat.NumberDecimalSeparator = ",";
+                var config = new CsvConfiguration(culture)
                 {
                     HasHeaderRecord = true,
                     Delimiter = ";", // Používáme středník jako oddělovač
