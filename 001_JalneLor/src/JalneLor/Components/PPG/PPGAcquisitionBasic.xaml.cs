@@ -80,6 +80,7 @@ namespace JalneLor.Components.PPG
 
         private void EndPPG()
         {
+            dtPlot?.Stop();
             if (dt != null && dt.IsEnabled)
             {
                 dt.Stop();
@@ -142,6 +143,7 @@ namespace JalneLor.Components.PPG
                     if (BTDevice.recordECG.RecordingTime > length)
                     {
                         dt.Stop();
+                        dtPlot?.Stop();
                         txtCountdown.Text = "0";
                         BTDevice.StopStreamingData();
                         IsRecording = false;

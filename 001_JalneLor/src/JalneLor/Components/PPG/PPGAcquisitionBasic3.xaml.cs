@@ -80,6 +80,7 @@ namespace JalneLor.Components.PPG
 
         private void EndPPG()
         {
+            dtPlot?.Stop();
             if (dt != null && dt.IsEnabled)
             {
                 dt.Stop();
