@@ -76,7 +76,7 @@ namespace JalneLor.Components
 
         private void password1_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Enter)
+            if (e.Key == Key.Enter && btnPassword.IsEnabled)
             {
                 btnPassword_Click(this, null);
             }
@@ -84,7 +84,7 @@ namespace JalneLor.Components
 
         private void password2_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Enter)
+            if (e.Key == Key.Enter && btnPassword.IsEnabled)
             {
                 btnPassword_Click(this, null);
             }
