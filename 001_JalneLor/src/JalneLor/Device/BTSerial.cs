@@ -33,6 +33,8 @@ namespace JalneLor.Device
                 this.WriteTimeout = 100;
             }
             this.Open();
+            try
+            {
             this.WriteLine("x");                                                           //Posílám Esc pro probuzení zařízení a ukončení MODE RAW WAVE
             Task.Delay(100).Wait();                                                       // Vyčkám a počkám až se zařízení probudí
             this.DiscardInBuffer();
@@ -42,12 +44,22 @@ namespace JalneLor.Device
             Task.Delay(200).Wait();                                                       // Vyčkám a počkám až se zařízení probudí
             this.ReadExisting();
             this.DiscardInBuffer();
+            }
+            catch
+            {
+                this.Close();
+                throw;
+            }
         }    
         public void DisposePort()
         {
             try
             {
                 WriteLine("x");
+            }
+            catch { }
+            try
+            {
                 this.Close();
                 this.Dispose();
             }
