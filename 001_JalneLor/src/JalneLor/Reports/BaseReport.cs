@@ -55,7 +55,7 @@ namespace JalneLor.Reports
             string html = GetResourceString(name);
             html = FixHtml(html);
 
-            return html.Replace("{date}", $"{s.Date:dd.MM.yyyy mm:ss}")
+            return html.Replace("{date}", $"{s.Date:dd.MM.yyyy HH:mm}")
                        .Replace("{name}", (c?.PrivateData?.Identifier ?? ""))
                        .Replace("{id}", (s.Identifier??""))
                        .Replace("{notes}", (s.Note??"").Replace(Environment.NewLine, "<br/>"))
