@@ -89,7 +89,7 @@ namespace JalneLor.ReportsV2
 
         protected static string XPS2PDF(byte[] xps, string filename = null)
         {
-            string pdf_file = Path.Combine(Path.GetTempPath(), filename);
+            string pdf_file = Path.Combine(Path.GetTempPath(), filename ?? Path.GetRandomFileName() + ".pdf");
 
             if (File.Exists(pdf_file))
                 File.Delete(pdf_file);
