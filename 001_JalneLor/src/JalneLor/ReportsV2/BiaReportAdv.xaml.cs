@@ -105,7 +105,7 @@ namespace JalneLor.ReportsV2
                     ? v
                     : earlierSession.BIAs
                         .OrderByDescending(x => x.Time)
-                        .FirstOrDefault(x => x.Results != null && !x.Smazano);
+                        .FirstOrDefault(x => x.Results != null && !x.Smazano) ?? v;
                 if (v == null)
                 {
                     return; // nenalezena žádná historická session pro klienta
