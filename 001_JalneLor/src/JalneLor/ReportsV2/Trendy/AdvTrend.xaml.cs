@@ -47,7 +47,7 @@ namespace JalneLor.ReportsV2.Trendy
                         .Select(x => x.BIAs.Where(y => !y.Smazano).OrderByDescending(y => y.Priority).FirstOrDefault())
                         .Where(x => x != null)
                         .ToList()
-                        .Select(x => (x, x.GetBiaResults())).TakeLast(20).ToList();
+                        .Select(x => (x, x.GetBiaResults())).Where(x => x.Item2 != null).TakeLast(20).ToList();
 
                     if (bioz.Count(x => x.Item2 != null) < 2)
                         return;
@@ -130,7 +130,7 @@ namespace JalneLor.ReportsV2.Trendy
             }
 
             // Add data cells to the grid
-            for (int i = 1; i < maxColumns; i++)
+            for (int i = 1; i <= colCount; i++)
             {
                 var row = data.ElementAt(i - 1);
 
@@ -146,7 +146,7 @@ namespace JalneLor.ReportsV2.Trendy
 
             for (int row = 1; row < firstColData.Length; row++)
             {
-                for (int i = 1; i < maxColumns; i++)
+                for (int i = 1; i <= colCount; i++)
                 {
                     var r = data.ElementAt(i - 1);
 
@@ -213,7 +213,7 @@ namespace JalneLor.ReportsV2.Trendy
         /// <param name="N">Maximum allowed length</param>
         internal IEnumerable<BIADataResults> CondenseData(IEnumerable<BIADataResults> data, int N)
         {
-            if (data.Count() <= 2 || N >= data.Count() - 2) // nothing to be done
+            if (data.Count() <= 2 || N >= data.Count()) // nothing to be done
                 return data;
 
             var first = data.First();
@@ -223,7 +223,7 @@ namespace JalneLor.ReportsV2.Trendy
             var inner = skip1.Take(data.Count() - 2).ToList();
 
 
-            while (inner.Count > N)
+            while (inner.Count > Math.Max(N - 2, 0))
             {
                 // find two adjacent points with the smallest difference and remove one of them
                 var mini = 0;
