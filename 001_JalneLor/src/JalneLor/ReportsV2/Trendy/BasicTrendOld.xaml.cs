@@ -41,6 +41,7 @@ public partial class BasicTrendOld : UserControl
                     .ToList();
                 if (bioResults.Where(x => x.Item2 != null).Count() <= 2)
                     return;
+                bioResults = bioResults.Where(x => x.Item2 != null).ToList();
                 var lowFrequency = bioResults.Select(x => (x.Item1, x.Item2.Weight));
                 seriesLow1.ItemsSource = lowFrequency.Select(x => new DataPoint(DateTimeAxis.ToDouble(x.Item1.Time), x.Item2)).ToList();
                 var maxMeasured = lowFrequency.Max(x => x.Item2);
