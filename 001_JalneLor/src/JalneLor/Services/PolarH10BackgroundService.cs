@@ -335,7 +335,7 @@ namespace JalneLor.Services
             catch (Exception ex)
             {
                 Log($"Error starting ECG stream: {ex.Message}");
-                 CurrentStatus = PolarH10Status.Error;
+                 CurrentStatus = (_h10Client?.IsConnected ?? false) ? PolarH10Status.Connected : PolarH10Status.Error;
                 ScheduleRetry($"Stream start error: {ex.Message}");
             }
         }
@@ -482,10 +482,11 @@ namespace JalneLor.Services
                 // Get client reference and nullify fields inside lock
                 clientToDispose = _h10Client;
                 _h10Client = null;
+                PolarH10Adapter adapterToRemove = _h10Adapter;
                 _h10Adapter = null;
                 
                 // Ensure global device reference is cleared *before* final status change
-                if (BTDevice.bleEcgDevice != null) {
+                if (adapterToRemove != null && BTDevice.bleEcgDevice == adapterToRemove) {
                    Log("Removing PolarH10Adapter from BTDevice.bleEcgDevice during service stop.");
                    BTDevice.bleEcgDevice = null; 
                 }
