@@ -41,6 +41,7 @@ namespace JalneLor.ReportsV2.Trendy
                     .ToList( )
                     .Select( x => ( x, x.GetBiaResults( ) ) )
                     .TakeLast( 20 )
+                    .Where( x => x.Item2 != null )
                     .ToList( );
                 if ( sessions.Count( x => x.Item2 != null ) < 2 ) { return; }
                 var maxWeight = sessions.Select( x => ( x.Item1, x.Item2.Weight ) ).Max( x => x.Item2 );
