@@ -160,12 +160,13 @@ namespace JalneLor.BLE.Modern
             lock (_lock) // Ensure cleanup is atomic
             {
                 Log($"Scan stopped. Status: {sender.Status}, Error: {args.Error}");
-                if (_watcher != null)
+                sender.Received -= Watcher_Received;
+                sender.Stopped -= Watcher_Stopped;
+                if (_watcher != sender)
                 {
-                    _watcher.Received -= Watcher_Received;
-                    _watcher.Stopped -= Watcher_Stopped;
-                    _watcher = null;
+                    return; // A newer scan owns the current watcher and token source
                 }
+                _watcher = null;
                 if (_scanCts != null)
                 {
                     _scanCts.Dispose();
