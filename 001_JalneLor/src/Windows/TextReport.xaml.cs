@@ -119,7 +119,8 @@ namespace JalneLor.Windows
 
         private void cmbFontSize_TextChanged(object sender, TextChangedEventArgs e)
         {
-            txtText.Selection.ApplyPropertyValue(Inline.FontSizeProperty, cmbFontSize.Text);
+            if (double.TryParse(cmbFontSize.Text, out double size) && size > 0)
+                txtText.Selection.ApplyPropertyValue(Inline.FontSizeProperty, size);
         }
 
         private void btnPrint_Click(object sender, RoutedEventArgs e)
