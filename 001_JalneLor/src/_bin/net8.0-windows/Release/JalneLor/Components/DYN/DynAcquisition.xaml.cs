@@ -481,6 +481,8 @@ namespace JalneLor.Components.DYN
         private void btnMvcRetry_Click(object sender, RoutedEventArgs e)
         {
             btnSettingsRetry.Visibility = Visibility.Collapsed;
+            txtSettingsWarning.Visibility = Visibility.Collapsed;
+            _mvcAttempts.Clear();
             ShowScreen(gridExecution);
             TransitionTo(DynTestPhase.MVC_READY);
         }
