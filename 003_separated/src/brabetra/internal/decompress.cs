@@ -18,7 +18,7 @@ internal class Compressor
         using(BrotliStream compressionStream = new BrotliStream(outStream, x, true))
         {
             compressionStream.Write(i, 0, i.Length);
-            compressionStream.Flush();
+            compressionStream.Dispose();
             comp = outStream.ToArray();
         }
 
