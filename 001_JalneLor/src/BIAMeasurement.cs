@@ -87,8 +87,8 @@ namespace JalneLor
         {
             String jsonString = JsonSerializer.Serialize(results);
             byte[] compressedData = Compression.Compress(Encoding.UTF8.GetBytes(jsonString), CompressionLevel.Optimal);
-            IsPP = SecureData.DataSK != null;
-            Results = ArrayProtector.Protect(compressedData, Time.Ticks.ToString(), SecureData.DataSK ?? "NK");
+            if (Data == null) IsPP = SecureData.DataSK != null;
+            Results = ArrayProtector.Protect(compressedData, Time.Ticks.ToString(), IsPP ? SecureData.DataSK : "NK");
         }
 
         internal T GetResults<T>()
