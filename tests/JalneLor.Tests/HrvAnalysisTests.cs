@@ -65,6 +65,7 @@ namespace JalneLor.Tests
             var segment = clean.Segments.Single();
             Assert.Equal(EcgVerdict.Ok, segment.Quality.Verdict);
             Assert.False(segment.AnomalyDetected);
+            Assert.InRange(segment.TotalPower, segment.LF + segment.HF, 1.5 * (segment.LF + segment.HF));
 
             // the combined report's heart age from LF + HF: the norm curve gives its age back, beyond it the label is clamped
             Assert.InRange(HrvNorms.HeartAge(false, segment.LF + segment.HF).AgeYears, 20, 80);
@@ -141,6 +142,7 @@ namespace JalneLor.Tests
             Assert.Equal(60000.0 / deep.Min() - 60000.0 / deep.Max(), ew["EW1"]["I-E"], 0.3);
             Assert.Equal((double)deep.Max() / deep.Min(), ew["EW1"]["I/E"], 0.01);
             Assert.Equal(70.0, ew["EW1"]["HRrest"], 0.3);
+            Assert.Equal(100 * Signals.Sd(deep) / deep.Average(), ew["EW1"]["CVr-r"], 100 * Signals.Sd(deep) / deep.Average() * 0.1);
             Assert.Equal((double)Within(ew2, 35_000, 65_000).Max() / Within(ew2, 20_000, 35_000).Min(), ew["EW2"]["VR"], 0.01);
             var standing = Within(ew3, 15_000, 55_000);
             Assert.Equal((double)standing.Max() / standing.Min(), ew["EW3"]["RRmax/RRmin"], 0.01);

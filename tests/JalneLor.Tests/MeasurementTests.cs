@@ -1,4 +1,5 @@
 using JalneLor.Analysis;
+using JalneLor.Crypto;
 using JalneLor.Device;
 using JalneLor.Device.DynProto;
 using JalneLor.Model;
@@ -64,6 +65,16 @@ namespace JalneLor.Tests
             {
                 Assert.NotNull(db.HRPMeasurements.Single().Results);
             }
+
+            // private mode switched on afterwards and the results cleared in the settings: the recording stays readable
+            SecureData.GenerateKeys("tajne-heslo");
+            using (var db = DB.GetModel())
+            {
+                db.HRPMeasurements.Single().Results = null;
+                db.SaveChanges();
+            }
+            hrv = Assert.Single((await LoadVisitAsync(visit.Id, Sessions.LoadHRV_PPG)).HRPs);
+            Assert.Equal(HRVPlacement.Chest, hrv.GetData<BTRawData>().Placement);
         }
 
         [Fact]
