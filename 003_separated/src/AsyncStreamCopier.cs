@@ -1,9 +1,9 @@
 using System.IO;
 
-class bh
+class AsyncStreamCopier
 {
     // copies the decrypted stream asynchronously, waiting for the end
-    internal static void oc(Stream source, Stream destination)
+    internal static void CopyToEnd(Stream source, Stream destination)
     {
         source.CopyToAsync(destination).GetAwaiter().GetResult();
     }

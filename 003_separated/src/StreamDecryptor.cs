@@ -40,7 +40,7 @@ class StreamDecryptor
             {
                 if (isAsync)
                 {
-                    bh.oc(cs, buffer);
+                    AsyncStreamCopier.CopyToEnd(cs, buffer);
                 }
                 else
                 {
@@ -56,7 +56,7 @@ class StreamDecryptor
         {
             if (isAsync)
             {
-                bh.oc(input, buffer);
+                AsyncStreamCopier.CopyToEnd(input, buffer);
             }
             else
             {
