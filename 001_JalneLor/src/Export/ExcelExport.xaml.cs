@@ -286,8 +286,8 @@ namespace JalneLor.Export
             {
                 var males = filteredItems.Count(x => x.Gender == Pohlavi.Muz);
                 var females = filteredItems.Count(x => x.Gender == Pohlavi.Zena);
-                var avgAge = filteredItems.Where(x => x.Age.HasValue).ToList();
-                var avgAgeValue = avgAge.Any() ? avgAge.Average(x => x.Age.Value) : 0;
+                var itemsWithAge = filteredItems.Where(x => x.Age.HasValue).ToList();
+                var avgAgeValue = itemsWithAge.Any() ? itemsWithAge.Average(x => x.Age.Value) : 0;
 
                 if (txtStatistics != null)
                     txtStatistics.Text = $"Celkem: {filteredItems.Count} | " +

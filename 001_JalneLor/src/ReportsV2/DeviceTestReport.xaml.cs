@@ -227,10 +227,10 @@ namespace JalneLor.ReportsV2
                 MajorGridlineStyle = LineStyle.Dot, MajorGridlineColor = OxyColor.FromRgb(224, 224, 224),
                 TitleFontSize = 8, AxisTitleDistance = 2
             });
-            foreach (var (lim, ko) in new[] { (tol.WarnPct, OxyColor.FromArgb(48, 255, 183, 77)), (tol.ErrPct, OxyColor.FromArgb(40, 239, 83, 80)) })
+            foreach (var (lim, color) in new[] { (tol.WarnPct, OxyColor.FromArgb(48, 255, 183, 77)), (tol.ErrPct, OxyColor.FromArgb(40, 239, 83, 80)) })
             {
-                model.Annotations.Add(new LineAnnotation { Type = LineAnnotationType.Horizontal, Y = lim, Color = OxyColor.FromAColor(176, ko), LineStyle = LineStyle.Dash, StrokeThickness = 1 });
-                model.Annotations.Add(new LineAnnotation { Type = LineAnnotationType.Horizontal, Y = -lim, Color = OxyColor.FromAColor(176, ko), LineStyle = LineStyle.Dash, StrokeThickness = 1 });
+                model.Annotations.Add(new LineAnnotation { Type = LineAnnotationType.Horizontal, Y = lim, Color = OxyColor.FromAColor(176, color), LineStyle = LineStyle.Dash, StrokeThickness = 1 });
+                model.Annotations.Add(new LineAnnotation { Type = LineAnnotationType.Horizontal, Y = -lim, Color = OxyColor.FromAColor(176, color), LineStyle = LineStyle.Dash, StrokeThickness = 1 });
             }
             model.Annotations.Add(new LineAnnotation { Type = LineAnnotationType.Horizontal, Y = 0, Color = OxyColor.FromRgb(158, 158, 158), StrokeThickness = 1 });
 

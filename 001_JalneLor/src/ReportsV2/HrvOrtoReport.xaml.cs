@@ -16,9 +16,9 @@ public partial class HrvOrtoReport : UserControl
     private JalneLor.Analysis.HRVResults Results { get; }
     private HRPMeasurement Measurement { get; }
 
-    private System.Windows.Media.SolidColorBrush b1 = System.Windows.Media.Brushes.OrangeRed;
-    private System.Windows.Media.SolidColorBrush b2 = System.Windows.Media.Brushes.BlueViolet;
-    private System.Windows.Media.SolidColorBrush b3 = System.Windows.Media.Brushes.DarkOrange;
+    private System.Windows.Media.SolidColorBrush segment1Brush = System.Windows.Media.Brushes.OrangeRed;
+    private System.Windows.Media.SolidColorBrush segment2Brush = System.Windows.Media.Brushes.BlueViolet;
+    private System.Windows.Media.SolidColorBrush segment3Brush = System.Windows.Media.Brushes.DarkOrange;
 
     public HrvOrtoReport() { InitializeComponent(); }
 
@@ -57,19 +57,19 @@ public partial class HrvOrtoReport : UserControl
             {
                 case 0:
                     seriesScatter.ItemsSource = pts;
-                    orto1.Update(results, seg, "I.", b1);
+                    orto1.Update(results, seg, "I.", segment1Brush);
                     txtHR1.Text = $"{seg?.HR:F0}";
                     txtSDNN1.Text = $"{seg?.SDNN:F1}";
                     break;
                 case 1:
                     seriesScatter2.ItemsSource = pts;
-                    orto2.Update(results, seg, "II.", b2);
+                    orto2.Update(results, seg, "II.", segment2Brush);
                     txtHR2.Text = $"{seg?.HR:F0}";
                     txtSDNN2.Text = $"{seg?.SDNN:F1}";
                     break;
                 case 2:
                     seriesScatter3.ItemsSource = pts;
-                    orto3.Update(results, seg, "III.", b3);
+                    orto3.Update(results, seg, "III.", segment3Brush);
                     txtHR3.Text = $"{seg?.HR:F0}";
                     txtSDNN3.Text = $"{seg?.SDNN:F1}";
                     break;

@@ -37,11 +37,11 @@ namespace JalneLor.Windows
             try
             {
                 var hrv = m.GetResults<JalneLor.Analysis.HRVResults>();
-                var bestQuality = hrv?.Segments?
+                var worstQuality = hrv?.Segments?
                     .Where(x => x.Quality != null)
                     .OrderByDescending(x => (int)x.Quality!.Verdict)
                     .FirstOrDefault()?.Quality;
-                artifactMessage = bestQuality?.EvaluatorNote;
+                artifactMessage = worstQuality?.EvaluatorNote;
             }
             catch
             {

@@ -291,7 +291,7 @@ namespace JalneLor.ReportsV2.Combined
 
         static LinearAxis SmallAxis(AxisPosition pos)
         {
-            var a = new LinearAxis
+            return new LinearAxis
             {
                 Position = pos,
                 FontSize = 7.5,
@@ -302,7 +302,6 @@ namespace JalneLor.ReportsV2.Combined
                 MajorGridlineStyle = pos == AxisPosition.Left ? LineStyle.Dot : LineStyle.None,
                 MajorGridlineColor = OxyColor.FromRgb(0xEE, 0xEE, 0xEE)
             };
-            return a;
         }
 
         /// <summary>Dynamometrie — křivky pokusů (zelené) + průměr.</summary>
@@ -408,14 +407,14 @@ namespace JalneLor.ReportsV2.Combined
             m.Series.Add(med);
 
             // vodorovná čára klienta (oranžová / červená pod hranicí slabosti)
-            var arrow = n.BelowWeaknessCutoff ? OxyColor.FromRgb(0xF4, 0x43, 0x36) : OxyColor.FromRgb(0xFF, 0x98, 0x00);
+            var clientColor = n.BelowWeaknessCutoff ? OxyColor.FromRgb(0xF4, 0x43, 0x36) : OxyColor.FromRgb(0xFF, 0x98, 0x00);
             m.Annotations.Add(new LineAnnotation
             {
-                Type = LineAnnotationType.Horizontal, Y = n.ValueKg, Color = arrow,
+                Type = LineAnnotationType.Horizontal, Y = n.ValueKg, Color = clientColor,
                 LineStyle = LineStyle.Dash, StrokeThickness = 1.2
             });
             double age = Data.Subject.AgeYears;
-            var dot = new ScatterSeries { MarkerType = MarkerType.Circle, MarkerSize = 4, MarkerFill = arrow,
+            var dot = new ScatterSeries { MarkerType = MarkerType.Circle, MarkerSize = 4, MarkerFill = clientColor,
                                           MarkerStroke = OxyColors.White, MarkerStrokeThickness = 1 };
             dot.Points.Add(new ScatterPoint(age, n.ValueKg));
             m.Series.Add(dot);
@@ -425,7 +424,7 @@ namespace JalneLor.ReportsV2.Combined
             if (match != null)
             {
                 var ring = new ScatterSeries { MarkerType = MarkerType.Circle, MarkerSize = 4.5,
-                    MarkerFill = OxyColors.Transparent, MarkerStroke = arrow, MarkerStrokeThickness = 1.5 };
+                    MarkerFill = OxyColors.Transparent, MarkerStroke = clientColor, MarkerStrokeThickness = 1.5 };
                 ring.Points.Add(new ScatterPoint(match.AgeFrom + 2.5, match.P50Kg));
                 m.Series.Add(ring);
             }

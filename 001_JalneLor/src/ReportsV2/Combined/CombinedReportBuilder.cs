@@ -66,9 +66,9 @@ namespace JalneLor.ReportsV2.Combined
             string src = $"bodytest|{s.Fingerprint ?? s.Id.ToString()}|bia:{b?.Fingerprint ?? b?.Id.ToString()}|hrv:{h?.Fingerprint ?? h?.Id.ToString()}|dyn:{dyn?.Fingerprint ?? dyn?.Id.ToString()}";
             // SHA256 (ne GetHashCode): deterministické MEZI procesy.
             using var sha = System.Security.Cryptography.SHA256.Create();
-            var h16 = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(src));
+            var hash = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(src));
             var g16 = new byte[16];
-            Array.Copy(h16, g16, 16);
+            Array.Copy(hash, g16, 16);
             g16[7] = (byte)((g16[7] & 0x0F) | 0x50);
             g16[8] = (byte)((g16[8] & 0x3F) | 0x80);
             return new Guid(g16).ToString();
@@ -266,7 +266,7 @@ namespace JalneLor.ReportsV2.Combined
                         PeakKg = R(c.PeakForceKg, 1),
                         TimeToPeakMs = c.TimeToPeakMs,
                         MeanKg = R(c.AverageForceKg, 1),
-                        Curve = Thin(Curve(c.ForceTimeCurve), 120)
+                        Curve = Thin(Curve(c.ForceTimeCurve), MaxForcePoints)
                     }).ToList()
                 };
                 atMaxKg = r.MaxPeakForceKg;

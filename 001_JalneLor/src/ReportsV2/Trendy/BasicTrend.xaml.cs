@@ -100,7 +100,7 @@ namespace JalneLor.ReportsV2.Trendy
                 for ( int c = 0; c < maxColumns; c++ )
                 {
                     var res = data.ElementAt( c );
-                    string wStr = r switch
+                    string cellText = r switch
                     {
                         1 => $"{res.Weight:0.0} kg",
                         2 => $"{res.Muscle:0.0} kg",
@@ -110,7 +110,7 @@ namespace JalneLor.ReportsV2.Trendy
                         6 => $"{res.MetabolicAge:0} let",
                         _ => string.Empty
                     };
-                    AddCellToGrid( grid, r, c + 1, wStr );
+                    AddCellToGrid( grid, r, c + 1, cellText );
                 }
             }
 
