@@ -26,9 +26,9 @@ namespace JalneLor.Analysis
         {
             if (measurement.Analysis == HRPDefaultAnalysis.PPG)
             {
-                var trY = await BTPPGStream.CreateSingle(rawData) as BTPPGStream;
+                var ppgStream = await BTPPGStream.CreateSingle(rawData) as BTPPGStream;
 
-                var ppgReport = await BTPpgTest.Create(trY, session);
+                var ppgReport = await BTPpgTest.Create(ppgStream, session);
 
                 return ppgReport?.Results;
             }

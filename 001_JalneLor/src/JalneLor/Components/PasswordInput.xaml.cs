@@ -13,7 +13,7 @@ namespace JalneLor.Components
     public partial class PasswordInput : UserControl
     {
         bool pwdSet;
-        bool pwdHash;
+        bool hasPwdHash;
         MainWindow mw;
         public PasswordInput()
         {
@@ -33,8 +33,8 @@ namespace JalneLor.Components
                         Visibility = Visibility.Visible;
                         password1.Focus();
                     }
-                    pwdHash = DBSettings.GetKey("PWD") != null;
-                    if (!pwdHash)
+                    hasPwdHash = DBSettings.GetKey("PWD") != null;
+                    if (!hasPwdHash)
                     {
                         password2.Visibility = Visibility.Visible;
                     }
@@ -50,7 +50,7 @@ namespace JalneLor.Components
         {
             try
             {
-                if (pwdHash)
+                if (hasPwdHash)
                 {
                     var salt = DBSettings.GetKey("SALT");
                     var hashStored = DBSettings.GetKey("PWD");
@@ -117,7 +117,7 @@ namespace JalneLor.Components
 
         private void password1_PasswordChanged(object sender, RoutedEventArgs e)
         {
-            if (!pwdHash)
+            if (!hasPwdHash)
             {
                 ValidatePwds();
             }

@@ -514,22 +514,22 @@ namespace JalneLor.Device
                                             string[] parts = ansm.Split('\t');
                                             if (parts.Length > 2)
                                             {
-                                                var sgs = parts[0];
-                                                var sgsFreq = parts[1];
-                                                var sgsImpedance = parts[2];
+                                                var freqText = parts[0];
+                                                var magnitudeText = parts[1];
+                                                var phaseText = parts[2];
 
                                                 if (float.TryParse(
-                                                        sgs.Trim(),
+                                                        freqText.Trim(),
                                                         NumberStyles.AllowDecimalPoint,
                                                         CultureInfo.InvariantCulture,
                                                         out float frq) &&
                                                     float.TryParse(
-                                                        sgsFreq.Trim(),
+                                                        magnitudeText.Trim(),
                                                         NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint,
                                                         CultureInfo.InvariantCulture,
                                                         out float magn) &&
                                                     float.TryParse(
-                                                        sgsImpedance.Trim(),
+                                                        phaseText.Trim(),
                                                         NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint,
                                                         CultureInfo.InvariantCulture,
                                                         out float phase) &&

@@ -14,7 +14,7 @@ namespace JalneLor.Device
          int bufferPos;
         const int MaxADC = 2047;                                                                // 12bitový ADC
         
-        MathNet.Filtering.OnlineFilter filter = MathNet.Filtering.OnlineFilter.CreateHighpass(ImpulseResponse.Finite, 1000, 0.1, 1024);
+        MathNet.Filtering.OnlineFilter filter = MathNet.Filtering.OnlineFilter.CreateHighpass(ImpulseResponse.Finite, BTDevice.SampleRate, 0.1, 1024);
         /// <summary>
         /// Pokud je true, vzorky procházejí filtrem
         /// </summary>
@@ -35,7 +35,7 @@ namespace JalneLor.Device
             buffer = new double[size];                                                             //Vytvoøím jednotlivé struktury bufferu
             bufferContinuous = new double[size];                                                   //soubìžný a kontinuální
             filteringEnabled = true;
-            filter = OnlineFilter.CreateBandpass(ImpulseResponse.Finite, 1000, low, high);
+            filter = OnlineFilter.CreateBandpass(ImpulseResponse.Finite, BTDevice.SampleRate, low, high);
         }
         /// <summary>
         /// Pøídá vzorky do bufferu, vyplní buffer an inicializaèní hodnotu, kdy bufferZerocross init

@@ -153,8 +153,7 @@ namespace JalneLor.Export
             var assembly = System.Reflection.Assembly.GetExecutingAssembly();
             var fullName = $"JalneLor.{resourceName}";
             
-            var stream = assembly.GetManifestResourceStream(fullName);
-            return stream;
+            return assembly.GetManifestResourceStream(fullName);
         }
 
         private void WriteBIADataToExcel(Stream templateStream, List<BIAExportRow> data, string outputPath)

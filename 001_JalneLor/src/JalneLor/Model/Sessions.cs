@@ -441,9 +441,9 @@ namespace JalneLor.Model
                 };
                 if (multidata == null)
                 {
-                    var recordECG = single ?? new BTRawData(BTDevice.recordECG!, BTDevice.recordPPG!, analysisTag) { Placement = placement };
-                    integrity = [RecordingIntegrity.Check(recordECG, 0, 1)];
-                    hrp.SetData(recordECG);
+                    var rawData = single ?? new BTRawData(BTDevice.recordECG!, BTDevice.recordPPG!, analysisTag) { Placement = placement };
+                    integrity = [RecordingIntegrity.Check(rawData, 0, 1)];
+                    hrp.SetData(rawData);
                 }
                 else hrp.SetData(multidata);
 
@@ -483,8 +483,7 @@ namespace JalneLor.Model
                         Software = Updater.Check.Version,
                         Firmware = BTDevice.device?.Version,
                     };
-                    var recordPPG = new BTRawData(BTDevice.recordPPG!);
-                    hrp.SetData(recordPPG);
+                    hrp.SetData(new BTRawData(BTDevice.recordPPG!));
 
                     if (session.HRPs == null)
                         session.HRPs = new HashSet<HRPMeasurement>();

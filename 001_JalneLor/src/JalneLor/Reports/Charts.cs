@@ -42,8 +42,8 @@ namespace JalneLor.Reports
             {
                 X0 = 0,
                 X1 = length,
-                Y0 = 0.04,
-                Y1 = 0.4,
+                Y0 = Analysis.HeatMapSettings.MinFrq,
+                Y1 = Analysis.HeatMapSettings.MaxFrq,
                 Interpolate = true,
                 RenderMethod = HeatMapRenderMethod.Bitmap,
                 Data = data
@@ -60,8 +60,7 @@ namespace JalneLor.Reports
                 IsDocument = false
             };
 
-            string d = svg.ExportToString(plotModel);
-            return d;
+            return svg.ExportToString(plotModel);
 
         }
 

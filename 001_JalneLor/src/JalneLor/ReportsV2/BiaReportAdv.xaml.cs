@@ -44,11 +44,11 @@ namespace JalneLor.ReportsV2
 
             var d = data.GetData<BIAData>();
             // impedance
-            var lewG = d.Segments[BiaSegmentName.WholeBodyL];
-            var rigG = d.Segments[BiaSegmentName.WholeBodyR];
-            txtImp5.Text = $"{(lewG.Get5k().Impedance + rigG.Get5k().Impedance) / 2:F0}";
-            txtImp50.Text = $"{(lewG.Get50k().Impedance + rigG.Get50k().Impedance) / 2:F0}";
-            txtImp500.Text = $"{(lewG.Get500k().Impedance + rigG.Get500k().Impedance) / 2:F0}";
+            var leftSegments = d.Segments[BiaSegmentName.WholeBodyL];
+            var rightSegments = d.Segments[BiaSegmentName.WholeBodyR];
+            txtImp5.Text = $"{(leftSegments.Get5k().Impedance + rightSegments.Get5k().Impedance) / 2:F0}";
+            txtImp50.Text = $"{(leftSegments.Get50k().Impedance + rightSegments.Get50k().Impedance) / 2:F0}";
+            txtImp500.Text = $"{(leftSegments.Get500k().Impedance + rightSegments.Get500k().Impedance) / 2:F0}";
 
             // 1. ABSOLUTNÍ VÝSLEDKY
 
@@ -178,82 +178,82 @@ namespace JalneLor.ReportsV2
                 }
 
                 var dPred = pred.GetData<BIAData>();    // data previous
-                var dNew = v.GetData<BIAData>();        // data first
+                var dFirst = v.GetData<BIAData>();        // data first
                 var rPred = pred.GetBiaResults();       // results previous
-                var rNew = v.GetBiaResults();           // results first
-                txtDate1.Text = $"{dNew.Time:dd.MM.yyyy}";
+                var rFirst = v.GetBiaResults();           // results first
+                txtDate1.Text = $"{dFirst.Time:dd.MM.yyyy}";
                 txtDate2.Text = $"{d.Time:dd.MM.yyyy}";
                 txtDate3.Text = $"{pred.Time:dd.MM.yyyy}";
                 txtDateDiff.Text = $"{(d.Time - dPred.Time).TotalDays:F0} dní";
 
-                txtHmot1.Text = $"{dNew.WeightKg:F1} kg";
+                txtHmot1.Text = $"{dFirst.WeightKg:F1} kg";
                 txtHmot2.Text = $"{d.WeightKg:F1} kg";
                 txtHmot3.Text = $"{dPred.WeightKg:F1} kg";
                 txtHmotDiff.Text = $"{d.WeightKg - dPred.WeightKg:F1} kg";
                 txtHmotDiffPrc.Text = $"{(d.WeightKg - dPred.WeightKg) / dPred.WeightKg * 100:F1} %";
 
-                txtMet1.Text = $"{rNew.MetabolicAge:F0} let";
+                txtMet1.Text = $"{rFirst.MetabolicAge:F0} let";
                 txtMet2.Text = $"{Results.MetabolicAge:F0} let";
                 txtMet3.Text = $"{rPred.MetabolicAge:F0} let";
                 txtMetDiff.Text = $"{Results.MetabolicAge - rPred.MetabolicAge:F1} let";
                 txtMetDiffPrc.Text = $"{(Results.MetabolicAge - rPred.MetabolicAge) / rPred.MetabolicAge * 100:F1} %";
 
-                txtTuk1.Text = $"{rNew.Fat:F1} kg";
+                txtTuk1.Text = $"{rFirst.Fat:F1} kg";
                 txtTuk2.Text = $"{Results.Fat:F1} kg";
                 txtTuk3.Text = $"{rPred.Fat:F1} kg";
                 txtTukDiff.Text = $"{Results.Fat - rPred.Fat:F1} kg";
                 txtTukDiffPrc.Text = $"{(Results.Fat - rPred.Fat) / rPred.Fat * 100:F1} %";
 
-                txtMsc1.Text = $"{rNew.Muscle:F1} kg";
+                txtMsc1.Text = $"{rFirst.Muscle:F1} kg";
                 txtMsc2.Text = $"{Results.Muscle:F1} kg";
                 txtMsc3.Text = $"{rPred.Muscle:F1} kg";
                 txtMscDiff.Text = $"{Results.Muscle - rPred.Muscle:F1} kg";
                 txtMscDiffPrc.Text = $"{(Results.Muscle - rPred.Muscle) / rPred.Muscle * 100:F1} %";
 
-                txtBath1.Text = $"{rNew.BATH:F1} kg";
+                txtBath1.Text = $"{rFirst.BATH:F1} kg";
                 txtBath2.Text = $"{Results.BATH:F1} kg";
                 txtBath3.Text = $"{rPred.BATH:F1} kg";
                 txtBathDiff.Text = $"{Results.BATH - rPred.BATH:F1} kg";
                 txtBathDiffPrc.Text = $"{(Results.BATH - rPred.BATH) / rPred.BATH * 100:F1} %";
 
-                txtAth1.Text = $"{rNew.FFM:F1} kg";
+                txtAth1.Text = $"{rFirst.FFM:F1} kg";
                 txtAth2.Text = $"{Results.FFM:F1} kg";
                 txtAth3.Text = $"{rPred.FFM:F1} kg";
                 txtAthDiff.Text = $"{Results.FFM - rPred.FFM:F1} kg";
                 txtAthDiffPrc.Text = $"{(Results.FFM - rPred.FFM) / rPred.FFM * 100:F1} %";
 
-                txtVoda1.Text = $"{rNew.TBW:F1} kg";
+                txtVoda1.Text = $"{rFirst.TBW:F1} kg";
                 txtVoda2.Text = $"{Results.TBW:F1} kg";
                 txtVoda3.Text = $"{rPred.TBW:F1} kg";
                 txtVodaDiff.Text = $"{Results.TBW - rPred.TBW:F1} kg";
                 txtVodaDiffPrc.Text = $"{(Results.TBW - rPred.TBW) / rPred.TBW * 100:F1} %";
 
-                txtVodaICT1.Text = $"{rNew.ICW:F1} kg";
+                txtVodaICT1.Text = $"{rFirst.ICW:F1} kg";
                 txtVodaICT2.Text = $"{Results.ICW:F1} kg";
                 txtVodaICT3.Text = $"{rPred.ICW:F1} kg";
                 txtVodaICTDiff.Text = $"{Results.ICW - rPred.ICW:F1} kg";
                 txtVodaICTDiffPrc.Text = $"{(Results.ICW - rPred.ICW) / rPred.ICW * 100:F1} %";
 
-                txtVodaECT1.Text = $"{rNew.ECW:F1} kg";
+                txtVodaECT1.Text = $"{rFirst.ECW:F1} kg";
                 txtVodaECT2.Text = $"{Results.ECW:F1} kg";
                 txtVodaECT3.Text = $"{rPred.ECW:F1} kg";
                 txtVodaECTDiff.Text = $"{Results.ECW - rPred.ECW:F1} kg";
                 txtVodaECTDiffPrc.Text = $"{(Results.ECW - rPred.ECW) / rPred.ECW * 100:F1} %";
 
-                txtBCM1.Text = $"{rNew.BCM:F1} kg";
+                txtBCM1.Text = $"{rFirst.BCM:F1} kg";
                 txtBCM2.Text = $"{Results.BCM:F1} kg";
                 txtBCM3.Text = $"{rPred.BCM:F1} kg";
                 txtBCMDiff.Text = $"{Results.BCM - rPred.BCM:F1} kg";
                 txtBCMDiffPrc.Text = $"{(Results.BCM - rPred.BCM) / rPred.BCM * 100:F1} %";
 
-                txtProtein1.Text = $"{rNew.VisceralFat:F0} cm²";
+                txtProtein1.Text = $"{rFirst.VisceralFat:F0} cm²";
                 txtProtein2.Text = $"{Results.VisceralFat:F0} cm²";
                 txtProtein3.Text = $"{rPred.VisceralFat:F0} cm²";
                 txtProteinDiff.Text = $"{Results.VisceralFat - rPred.VisceralFat:F0} cm²";
                 txtProteinDiffPrc.Text = $"{(Results.VisceralFat - rPred.VisceralFat) / rPred.VisceralFat * 100:F1} %";
 
                 var imp50pred = (dPred.Segments[BiaSegmentName.WholeBodyL].Get50k().Impedance + dPred.Segments[BiaSegmentName.WholeBodyR].Get50k().Impedance) / 2;
-                var imp50 = (dNew.Segments[BiaSegmentName.WholeBodyL].Get50k().Impedance + dNew.Segments[BiaSegmentName.WholeBodyR].Get50k().Impedance) / 2;
+                var imp50 = (dFirst.Segments[BiaSegmentName.WholeBodyL].Get50k().Impedance + dFirst.Segments[BiaSegmentName.WholeBodyR].Get50k().Impedance) / 2;
                 var imp50d = (d.Segments[BiaSegmentName.WholeBodyL].Get50k().Impedance + d.Segments[BiaSegmentName.WholeBodyR].Get50k().Impedance) / 2;
                 txtImp1.Text = $"{imp50:F1} Ω";
                 txtImp2.Text = $"{imp50d:F1} Ω";
@@ -262,7 +262,7 @@ namespace JalneLor.ReportsV2
                 txtImpDiffPrc.Text = $"{(imp50d - imp50pred) / imp50pred * 100:F1} %";
 
                 var pa50pred = (dPred.Segments[BiaSegmentName.WholeBodyL].Get50k().PhaseAngle + dPred.Segments[BiaSegmentName.WholeBodyR].Get50k().PhaseAngle) / 2;
-                var pa50 = (dNew.Segments[BiaSegmentName.WholeBodyL].Get50k().PhaseAngle + dNew.Segments[BiaSegmentName.WholeBodyR].Get50k().PhaseAngle) / 2;
+                var pa50 = (dFirst.Segments[BiaSegmentName.WholeBodyL].Get50k().PhaseAngle + dFirst.Segments[BiaSegmentName.WholeBodyR].Get50k().PhaseAngle) / 2;
                 var pa50d = (d.Segments[BiaSegmentName.WholeBodyL].Get50k().PhaseAngle + d.Segments[BiaSegmentName.WholeBodyR].Get50k().PhaseAngle) / 2;
                 txtPa1.Text = $"{pa50:F1} °";
                 txtPa2.Text = $"{pa50d:F1} °";
@@ -270,7 +270,7 @@ namespace JalneLor.ReportsV2
                 txtPaDiff.Text = $"{pa50d - pa50pred:F1} °";
                 txtPaDiffPrc.Text = $"{(pa50d - pa50pred) / pa50pred * 100:F1} %";
 
-                var r1 = EcwTbw(rNew);
+                var r1 = EcwTbw(rFirst);
                 var r2 = EcwTbw(Results);
                 var r3 = EcwTbw(rPred);
                 txtRatio1.Text = $"{r1:F2}";

@@ -16,17 +16,17 @@ namespace JalneLor.ReportsV2
 
             XpsDocument xpsdoc = new XpsDocument(package);
 
-            SerializerWriterCollator vxpsd = XpsDocument.CreateXpsDocumentWriter(xpsdoc).CreateVisualsCollator();
-            vxpsd.BeginBatchWrite();
+            SerializerWriterCollator collator = XpsDocument.CreateXpsDocumentWriter(xpsdoc).CreateVisualsCollator();
+            collator.BeginBatchWrite();
             foreach (var file in list)
             {
-                AddXPSDocument(file, vxpsd);
+                AddXPSDocument(file, collator);
             }
-            vxpsd.EndBatchWrite();
+            collator.EndBatchWrite();
             package.Close();
         }
 
-        public static void AddXPSDocument(string sourceDocument, SerializerWriterCollator vxpsd)
+        public static void AddXPSDocument(string sourceDocument, SerializerWriterCollator collator)
         {
             XpsDocument sourcexpsd = new XpsDocument(sourceDocument, System.IO.FileAccess.Read);
 
@@ -47,7 +47,7 @@ namespace JalneLor.ReportsV2
                     fp.Arrange(new Rect(new Point(), canvssize));
                     ContainerVisual page = new ContainerVisual();
                     page.Children.Add(fp);
-                    vxpsd.Write(page);
+                    collator.Write(page);
                 }
             }
             sourcexpsd.Close();

@@ -114,8 +114,7 @@ namespace JalneLor.Windows
                                         var x = db.Blobs.FirstOrDefault(x => x.Key == "LOGO");
                                         if (x != null)
                                         {
-                                            var d = x.Value;
-                                            imageLogo.Source = Images.BytesToImage(d);
+                                            imageLogo.Source = Images.BytesToImage(x.Value);
                                         }
                                     }
                                     break;

@@ -31,8 +31,7 @@ namespace JalneLor.Components.BIA
         {
             InitializeComponent();
             this.data = data;
-            var b = data.GetData<BIAData>();
-            segs = b?.Segments;
+            segs = data.GetData<BIAData>()?.Segments;
 
             txtData.Text = System.Text.Json.JsonSerializer.Serialize(segs, WriteIndentedUnsafeOptions);
 

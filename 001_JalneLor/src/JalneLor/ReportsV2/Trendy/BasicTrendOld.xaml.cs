@@ -42,9 +42,9 @@ public partial class BasicTrendOld : UserControl
                 if (bioResults.Where(x => x.Item2 != null).Count() <= 2)
                     return;
                 bioResults = bioResults.Where(x => x.Item2 != null).ToList();
-                var lowFrequency = bioResults.Select(x => (x.Item1, x.Item2.Weight));
-                seriesLow1.ItemsSource = lowFrequency.Select(x => new DataPoint(DateTimeAxis.ToDouble(x.Item1.Time), x.Item2)).ToList();
-                var maxMeasured = lowFrequency.Max(x => x.Item2);
+                var weights = bioResults.Select(x => (x.Item1, x.Item2.Weight));
+                seriesLow1.ItemsSource = weights.Select(x => new DataPoint(DateTimeAxis.ToDouble(x.Item1.Time), x.Item2)).ToList();
+                var maxMeasured = weights.Max(x => x.Item2);
                 pAxisY1a.Maximum = maxMeasured * 1.2;
                 pAxisY2a.Maximum = maxMeasured;
                 seriesIcw1.ItemsSource = bioResults.Select(x => new AreaPoint {
