@@ -12,26 +12,26 @@ class StreamDecryptor
         Aes aes = Aes.Create();
         bool isEncrypted = reader.ReadBoolean();
         bool isAsync = reader.ReadBoolean();
-        int ivLen = reader.ReadUInt16();
-        byte[] iv = new byte[ivLen];
-        reader.Read(iv, 0, ivLen);
+        int headerLength = reader.ReadUInt16();
+        byte[] header = new byte[headerLength];
+        reader.Read(header, 0, headerLength);
         byte[] xorBytes = new byte[4];
         reader.Read(xorBytes, 0, 4);
-        for (int index = 0; index < ivLen; index++)
+        for (int index = 0; index < headerLength; index++)
         {
-            iv[index] = (byte) (iv[index] ^ xorBytes[index % 4]);
+            header[index] = (byte) (header[index] ^ xorBytes[index % 4]);
         }
-        var ivs = new BinaryReader(new MemoryStream(iv, false));
-        string plugName = ivs.ReadString();
-        bool b1 = ivs.ReadBoolean();
-        int ivl2 = ivs.ReadByte();
-        byte[] iv2 = new byte[ivl2];
-        ivs.Read(iv2, 0, ivl2);
-        aes.IV = iv2;
-        int keyLen = ivs.ReadByte();
-        byte[] Key = new byte[keyLen];
-        ivs.Read(Key, 0, keyLen);
-        aes.Key = Key;
+        var headerReader = new BinaryReader(new MemoryStream(header, false));
+        string plugName = headerReader.ReadString();
+        bool b1 = headerReader.ReadBoolean();
+        int ivLength = headerReader.ReadByte();
+        byte[] iv = new byte[ivLength];
+        headerReader.Read(iv, 0, ivLength);
+        aes.IV = iv;
+        int keyLen = headerReader.ReadByte();
+        byte[] key = new byte[keyLen];
+        headerReader.Read(key, 0, keyLen);
+        aes.Key = key;
         buffer = new MemoryStream();
         if (isEncrypted)
         {

@@ -11,24 +11,21 @@ using System.IO.Compression;
 
 internal class Compressor
 {
-    internal static byte[] Compress(byte[] i, CompressionLevel x =  CompressionLevel.Optimal)
+    internal static byte[] Compress(byte[] data, CompressionLevel level =  CompressionLevel.Optimal)
     {
-        byte[] comp = new byte[0];
         using(MemoryStream outStream = new MemoryStream())
-        using(BrotliStream compressionStream = new BrotliStream(outStream, x, true))
+        using(BrotliStream compressionStream = new BrotliStream(outStream, level, true))
         {
-            compressionStream.Write(i, 0, i.Length);
+            compressionStream.Write(data, 0, data.Length);
             compressionStream.Dispose();
-            comp = outStream.ToArray();
+            return outStream.ToArray();
         }
-
-        return comp;
 
     }
 
-    internal static byte[] Decompress(byte[] i)
+    internal static byte[] Decompress(byte[] compressed)
     {
-        using (var dataStream = new MemoryStream(i))
+        using (var dataStream = new MemoryStream(compressed))
         using (var decompressionStream = new BrotliStream(dataStream, CompressionMode.Decompress))
         {
             using (var resultStream = new MemoryStream())

@@ -67,14 +67,14 @@ internal class BIAData {
 
 
 
-        internal double ReconstructImpedance(BiaSegmentName seg, int i)
+        internal double ReconstructImpedance(BiaSegmentName seg, int frequencyCode)
         {
             int frequency;
-            switch (i)
+            switch (frequencyCode)
             {
-                case 1000:
+                case Frequency.Impedance5kHz:
                     frequency = 5000; break;
-                case 1000000:
+                case Frequency.Impedance100kHz:
                     frequency = 500000; break;
                 default:
                     frequency = 50000; break;
@@ -129,14 +129,14 @@ internal class BIAData {
 
     internal BIAData Create(byte[] data)
     {
-        var ff = CryptoHelper.Decrypt(data, $"{DateTime.Now.Date.ToBinary()}".Trim(), "BIAData");
+        var decrypted = CryptoHelper.Decrypt(data, $"{DateTime.Now.Date.ToBinary()}".Trim(), "BIAData");
 
 
-        var zz = (Compressor.Decompress(ff));
+        var decompressed = (Compressor.Decompress(decrypted));
 
 
 
-        var json = Encoding.UTF8.GetString(zz);
+        var json = Encoding.UTF8.GetString(decompressed);
 
         return JsonSerializer.Deserialize<BIAData>(json);
     }
