@@ -313,10 +313,10 @@ namespace JalneLor.Analysis
 
         internal static async Task<BTStream> CreateSingle(BTRawData rawData)
         {
-            BTPPGStream ecg = new BTPPGStream(rawData);
-            await ecg.CopyDataInterpolated(rawData.DataPPG, rawData.PacketsPPG);
-            await ecg.FilterDataAsync(0.5, 40);
-            return ecg;
+            BTPPGStream ppg = new BTPPGStream(rawData);
+            await ppg.CopyDataInterpolated(rawData.DataPPG, rawData.PacketsPPG);
+            await ppg.FilterDataAsync(0.5, 40);
+            return ppg;
         }
 
         internal static async Task<List<BTStream>> CreateMultiple(List<BTRawData> rawData)

@@ -100,9 +100,9 @@ namespace JalneLor
             }
         }
 
-        private async Task ReloadData(DateTime clinetId)
+        private async Task ReloadData(DateTime selectByZalozen)
         {
-            await Clients.RefreshAsync(listBoxClients, cmbClientGroup, false, clinetId);
+            await Clients.RefreshAsync(listBoxClients, cmbClientGroup, false, selectByZalozen);
         }
 
         private async void Window_Loaded(object sender, RoutedEventArgs e)
@@ -335,22 +335,20 @@ namespace JalneLor
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
         {
 
-            bool isAlt = Keyboard.Modifiers == ModifierKeys.Control;
             bool isControl = Keyboard.Modifiers == ModifierKeys.Control;
             bool isShift = (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift;
-            bool isAltControl = (Keyboard.Modifiers & (ModifierKeys.Control | ModifierKeys.Shift)) == (ModifierKeys.Control | ModifierKeys.Shift);
+            bool isCtrlShift = (Keyboard.Modifiers & (ModifierKeys.Control | ModifierKeys.Shift)) == (ModifierKeys.Control | ModifierKeys.Shift);
             if (BTModel.IsDeveloper())
             {
-                if (e.Key == Key.D && isAlt) // CTRL+D
+                if (e.Key == Key.D && isControl) // CTRL+D
                 {
                     new Device.DirectMode().ShowDialog();
                 }
-                if (e.Key == Key.B && isAlt) // CTRL+B
+                if (e.Key == Key.B && isControl) // CTRL+B
                 {
-                    string text = bleLog.ToString();
-                    File.WriteAllText(Path.Combine(BTModel.AppDataFolder(), "blelog.txt"), text);
+                    File.WriteAllText(Path.Combine(BTModel.AppDataFolder(), "blelog.txt"), bleLog.ToString());
                 }
-                if (e.Key == Key.R && isAlt) // CTRL+R
+                if (e.Key == Key.R && isControl) // CTRL+R
                 {
                     if (Sessions.Session is not null && Sessions.Session.BIAs is not null)
                     {
@@ -382,8 +380,8 @@ namespace JalneLor
                 }
                 if (e.Key == Key.F7)
                 {
-                    var sma = new Windows.DevTools();
-                    sma.Show();
+                    var devTools = new Windows.DevTools();
+                    devTools.Show();
                 }
             }
             if (e.Key == Key.F11)
@@ -405,11 +403,11 @@ namespace JalneLor
                     WindowState = WindowState.Maximized;
                 }
             }
-            if (e.Key == Key.E && isAlt && !isShift) // CTRL+E
+            if (e.Key == Key.E && isControl && !isShift) // CTRL+E
             {
                 new Export.ExportHrv().ShowDialog();
             }
-            if (e.Key == Key.E && isAltControl) // CTRL+SHIFT+E
+            if (e.Key == Key.E && isCtrlShift) // CTRL+SHIFT+E
             {
                 new Export.ExcelExport().ShowDialog();
             }
@@ -570,8 +568,8 @@ namespace JalneLor
 
         private async void menuShareD_Click(object sender, RoutedEventArgs e)
         {
-            var sma = new Sharing.ImportSdileni();
-            sma.ShowDialog();
+            var importDialog = new Sharing.ImportSdileni();
+            importDialog.ShowDialog();
             await Clients.RefreshAsync(listBoxClients, cmbClientGroup);
         }
 

@@ -47,7 +47,7 @@ namespace JalneLor.Analysis
             {
                 double[] signalMv = new double[inputData.Length];
                 for (int i = 0; i < signalMv.Length; i++)
-                    signalMv[i] = inputData[i] * 2047d;
+                    signalMv[i] = inputData[i] * EcgAnalysis.MaxAdc;
 
                 bool inhibit = rawData.Type?.StartsWith("EW") ?? false;
 

@@ -56,15 +56,15 @@ namespace JalneLor.Analysis
             int t3 = raw.Events.FirstOrDefault(x => x.Type == HREventType.Marker && x.Code == 2).SamplePos;
             RRSegment start = RRSegment.Create(s, t0, t1);
             RRSegment stand = RRSegment.Create(s, t2, t3);
-            HeartBeat _30th = stand.RR.Count > 0 ? stand.RR[Math.Min(14, stand.RR.Count - 1)] : new HeartBeat();
-            HeartBeat _45th = stand.RR.Count > 0 ? stand.RR[Math.Min(29, stand.RR.Count - 1)] : new HeartBeat();
+            HeartBeat beat15 = stand.RR.Count > 0 ? stand.RR[Math.Min(14, stand.RR.Count - 1)] : new HeartBeat();
+            HeartBeat beat30 = stand.RR.Count > 0 ? stand.RR[Math.Min(29, stand.RR.Count - 1)] : new HeartBeat();
             float hrrest = start.GetAverageHR();
             float rrrest = start.GetAverageRR();
             HeartBeat rrmin = start.GetMinByHR();
             HeartBeat rrmax = start.GetMaxByHR();
             HeartBeat hrmin = stand.GetMinByHR();
             HeartBeat hrmax = stand.GetMaxByHR();
-            s.OtherResults.Add("30:15Ratio", ((float)(_30th.iHR / _45th.iHR)).EnsureNotNan<float>());
+            s.OtherResults.Add("30:15Ratio", ((float)(beat15.iHR / beat30.iHR)).EnsureNotNan<float>());
             s.OtherResults.Add("HRrest", hrrest);
             s.OtherResults.Add("HRmax", (float)hrmax.iHR);
             s.OtherResults.Add("HRmin", (float)hrmin.iHR);
@@ -122,7 +122,7 @@ namespace JalneLor.Analysis
             s.OtherResults.Add("MV", deep.GetAverageRR());
             s.OtherResults.Add("SD", deep.GetSDRR());
             s.OtherResults.Add("MSSD", deep.GetMSSD());
-            s.OtherResults.Add("CVr-r", ((float)(deep.GetSDRR() / deep.GetAverageRR())).EnsureNotNan<float>() * 100);
+            s.OtherResults.Add("CVr-r", (deep.GetSDRR() / deep.GetAverageRR()).EnsureNotNan<float>() * 100);
             float hrmax = deep.GetMaxHR();
             float hrmin = deep.GetMinHR();
             s.OtherResults.Add("I-E", hrmax - hrmin);

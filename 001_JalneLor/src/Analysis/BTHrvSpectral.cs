@@ -29,7 +29,7 @@ namespace JalneLor.Analysis
         public const int IdxLF = 4;
         public const int IdxLFHF = 10;
         public const int IdxHF = 25;
-        public const int FrqDataLen = IdxHF - 4 + 1;
+        public const int FrqDataLen = IdxHF - IdxLF + 1;
         public const double FrqStep = 0.015625;
 
         public static async Task CreateSpectralData(HrvSegment s)
@@ -101,14 +101,10 @@ namespace JalneLor.Analysis
                 double[] localWindow = new double[WindowsSize];
                 Complex[] localData = new Complex[WindowsSize];
                 int mid = FrequencyLimitCnt + x * WindowOverlap;
-                double A, B;
                 //Linear detrend, examples in any science:
                 //https://mathworld.wolfram.com/LeastSquaresFittingPerpendicularOffsets.html
                 for (int l = 0; l < WindowsSize; l++) localWindow[l] = resampled[mid - FrequencyLimitCnt + l];
-                (double c, double d) = MathNet.Numerics.Fit.Line(wX, localWindow);
-
-                A = c; // ax + b
-                B = d;
+                var (A, B) = MathNet.Numerics.Fit.Line(wX, localWindow);
                 for (int l = 0; l < WindowsSize; l++)
                     localData[l] = (resampled[mid - FrequencyLimitCnt + l] - (l * B + A)) * hW[l];
                 Fourier.Forward(localData, FourierOptions.NoScaling);
@@ -123,7 +119,7 @@ namespace JalneLor.Analysis
             foreach(var bin in spectrogram.OrderBy(x=>x.Item1).Select(x=>x.Item2))
             {
                 for (int l = IdxLF; l <= IdxHF; l++)
-                    data[k, l - 4] = bin[l];
+                    data[k, l - IdxLF] = bin[l];
                 for (int i = 0; i < IdxLF; i++)
                     dataVLF[k, i] = bin[i];
                 k++;
@@ -133,20 +129,20 @@ namespace JalneLor.Analysis
 
         private static void GetPsdFromSpectrum(double[,] spcr, double[] psd)
         {
-            for (int i = 4; i < (spcr.GetLength(1) + 4); i++)
+            for (int i = IdxLF; i < (spcr.GetLength(1) + IdxLF); i++)
             {
                 psd[i] = 0;
             }
 
             for (int i = 0; i < spcr.GetLength(0); i++)
             {
-                for (int k = 4; k < (spcr.GetLength(1) + 4); k++)
+                for (int k = IdxLF; k < (spcr.GetLength(1) + IdxLF); k++)
                 {
-                    psd[k] += spcr[i, k - 4];
+                    psd[k] += spcr[i, k - IdxLF];
                 }
             }
 
-            for (int i = 4; i < (spcr.GetLength(1) + 4); i++)
+            for (int i = IdxLF; i < (spcr.GetLength(1) + IdxLF); i++)
             {
                 psd[i] /= spcr.GetLength(0);
             }
@@ -183,7 +179,7 @@ namespace JalneLor.Analysis
             
             for (int i = 0; i < yArr2.Length; i++)
             {
-                yArr2[i] = 0.0625 + i * 0.015625; //centered
+                yArr2[i] = 0.0625 + i * FrqStep; //centered
             }
 
             for (int i = 0; i < input.GetLength(0); i++)
@@ -259,8 +255,8 @@ namespace JalneLor.Analysis
                 for (int i = 0; i < data.GetLength(0); i++)
                 {
                     double lfV = 0, hfV = 0;
-                    for (int l = IdxLF; l < IdxLFHF; l++) lfV += data[i, l - 4];
-                    for (int l = IdxLFHF; l <= IdxHF; l++) hfV += data[i, l - 4];
+                    for (int l = IdxLF; l < IdxLFHF; l++) lfV += data[i, l - IdxLF];
+                    for (int l = IdxLFHF; l <= IdxHF; l++) hfV += data[i, l - IdxLF];
                     lfV *= FrqStep;
                     hfV *= FrqStep;
                     double err = (double)i / (double)(data.GetLength(0) - 1);

@@ -134,7 +134,7 @@ namespace JalneLor.Analysis
         private static List<double> StatisticalOutLierAnalysis(List<double> allNumbers)
         {
             List<double> cleaned =new List<double>();
-            List<double> originals = new List<double>();
+            List<double> outliers = new List<double>();
             double avg = allNumbers.Average();
             double sd = Math.Sqrt(allNumbers.Average(v => Math.Pow(v - avg, 2)));
 
@@ -142,7 +142,7 @@ namespace JalneLor.Analysis
             {
                 if (Math.Abs(rr - avg) > 2 * sd)
                 {
-                    originals.Add(rr);
+                    outliers.Add(rr);
                     continue;
                 }
                 cleaned.Add(rr);
@@ -156,7 +156,7 @@ namespace JalneLor.Analysis
             percentTolerance = rawData.Type == "EW2" ? 0.50 : 0.35;
             // ─── 0. Trivial early-outs + gather extra signals ────────────────────────
             List<HrvPoint> retval = new List<HrvPoint>();
-            List<HrvPoint> rejects = new List<HrvPoint>();
+            List<HrvPoint> bootstrapBeats = new List<HrvPoint>();
             SortedSet<int> extraBeats = rawData.GetAdditions();
             SortedSet<int> noiseMarks = rawData.GetRemovals();
 
@@ -176,7 +176,7 @@ namespace JalneLor.Analysis
                     if (intervals[i].length > avg * (1.0 - percentTolerance) && intervals[i].length < avg * (1.0 + percentTolerance))
                     {
                         retval.Add(intervals[i]);
-                        rejects.Add(intervals[i]);
+                        bootstrapBeats.Add(intervals[i]);
                     }
                 }
 

@@ -68,8 +68,7 @@ namespace JalneLor.Analysis
         internal float GetSDSD()
         {
             if (RR.Count == 0) return 0;
-            var v = Statistics.StandardDeviation(SuccDiff);
-            return (float)v;
+            return (float)Statistics.StandardDeviation(SuccDiff);
         }
 
         internal float GetSDRR()

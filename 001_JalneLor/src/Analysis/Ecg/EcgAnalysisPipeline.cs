@@ -17,7 +17,7 @@ public static class EcgAnalysis
     public const double HoleFrac = 0.02;
 
     /// <summary>Předzpracování signálu — pro živý náhled bez detekce QRS (rychlé).</summary>
-    public static (double[] Disp, double[] QrsSig, double[] BeatSig, double MainsHz)
+    public static (double[] Filtered, double[] Disp, double[] QrsSig, double MainsHz)
         Preprocess(double[] raw)
     {
         double mainsHz = SignalQuality.MainsFrequency(raw, Fs);
@@ -67,7 +67,7 @@ public static class EcgAnalysis
         Array.Fill(phys, true);
         foreach (var b in blocks)
             if (!b.Physical)
-                for (int i = b.Start; i < Math.Min(n, b.Start + 2000); i++) phys[i] = false;
+                for (int i = b.Start; i < Math.Min(n, b.Start + SignalQuality.Block); i++) phys[i] = false;
         var physCands = cands.Where(b => phys[Math.Clamp(b, 0, n - 1)]).ToArray();
 
         var nn = RrCorrector.Correct(physCands);
@@ -85,7 +85,7 @@ public static class EcgAnalysis
         var rejArr = detection.Rejected;
         foreach (var b in blocks)
         {
-            int s0 = b.Start, s1 = b.Start + 2000;
+            int s0 = b.Start, s1 = b.Start + SignalQuality.Block;
             int cnt = 0; double sum = 0;
             for (int i = 0; i < allCands.Length; i++)
                 if (allCands[i] >= s0 && allCands[i] < s1) { cnt++; sum += beatScore[i]; }
@@ -108,7 +108,7 @@ public static class EcgAnalysis
         Array.Fill(usable, true);
         foreach (var b in blocks)
             if (!b.Usable)
-                for (int i = b.Start; i < Math.Min(n, b.Start + 2000); i++) usable[i] = false;
+                for (int i = b.Start; i < Math.Min(n, b.Start + SignalQuality.Block); i++) usable[i] = false;
 
         // NN interval bez signálu nelze rytmus hodnotit → nenese kvalitu (nefiktivní pauza)
         foreach (var o in nn)
@@ -125,9 +125,9 @@ public static class EcgAnalysis
             ? detection.Pt.Count(p => detection.Accepted.Min(a => Math.Abs(a - p)) > 60)
             : numRaw;
         double rejectedFrac = (double)beatsRejCount / Math.Max(1, numRaw);
-        int nonGapCount = nn.Count(k => k.Flag != default(NnFlag) && k.Flag != NnFlag.Gap);
-        int gapCount = nn.Count(k => k.Flag != NnFlag.Gap);
-        double correctedFrac = (double)nonGapCount / Math.Max(1, gapCount);
+        int correctedCount = nn.Count(k => k.Flag != default(NnFlag) && k.Flag != NnFlag.Gap);
+        int nonGapCount = nn.Count(k => k.Flag != NnFlag.Gap);
+        double correctedFrac = (double)correctedCount / Math.Max(1, nonGapCount);
 
         var reasons = new List<string>();
         double railFrac = (double)blocks.Count(b => b.Rail >= 0.01) / nBlocks;
@@ -176,7 +176,7 @@ public static class EcgAnalysis
             RrCv = rrCv, MainsHz = mainsHz, LongestHoleS = holeSec,
             DurationS = n / Fs, PhysicalBadFrac = physBadFrac,
             BeatsTotal = allCands.Length, BeatsRejected = beatsRejCount,
-            BeatsCorrected = nonGapCount, NnCount = good.Count,
+            BeatsCorrected = correctedCount, NnCount = good.Count,
         };
 
         var result = new EcgAnalysisResult

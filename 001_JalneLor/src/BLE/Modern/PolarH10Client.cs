@@ -548,8 +548,7 @@ namespace JalneLor.BLE.Modern
             {
                  IBuffer buffer = command.AsBuffer();
                  Log($"Writing command {BitConverter.ToString(command)}...");
-                var operation = characteristic.WriteValueWithResultAsync(buffer, writeOption);
-                var result = await operation.AsTask(cancellationToken); // Allow cancellation during write
+                var result = await characteristic.WriteValueWithResultAsync(buffer, writeOption).AsTask(cancellationToken); // Allow cancellation during write
 
                  Log($"Write {BitConverter.ToString(command)} result: Status={result.Status}, ProtocolError={result.ProtocolError}");
                 return result.Status;
@@ -636,7 +635,7 @@ namespace JalneLor.BLE.Modern
              }
 
             ulong timestampDevice = BitConverter.ToUInt64(data, 1);
-            ulong timestampUtcMicroseconds = timestampDevice / 1000000; // Convert ns to ms
+            ulong timestampMs = timestampDevice / 1000000; // Convert ns to ms
 
             // Decode 24-bit signed samples
             int[] packetSamples = new int[SamplesPerPacket];
@@ -657,11 +656,11 @@ namespace JalneLor.BLE.Modern
                 {
                     _initialTimeDevice = timestampDevice;
                     _initialTimeSet = true;
-                    Log($"Initial ECG timestamp set: {timestampUtcMicroseconds} ms");
+                    Log($"Initial ECG timestamp set: {timestampMs} ms");
                 }
 
                 // Apply interpolation, potentially adding gap samples
-                int[] processedSamples = InterpolateAndHandleGaps(packetSamples, timestampUtcMicroseconds);
+                int[] processedSamples = InterpolateAndHandleGaps(packetSamples, timestampMs);
 
                 if (processedSamples.Length > 0)
                 {
@@ -671,18 +670,18 @@ namespace JalneLor.BLE.Modern
 
                 // --- Update internal ring buffer for snapshot ---
                 // Calculate the ring-buffer write start index from the elapsed time
-                int writeIdx = (int)(((timestampUtcMicroseconds - (_initialTimeDevice / 1000000)) * (ulong)SampleRate / 1000) % (ulong)BufferLength);
+                int writeIdx = (int)(((timestampMs - (_initialTimeDevice / 1000000)) * (ulong)SampleRate / 1000) % (ulong)BufferLength);
 
-                for (int i = 0; i < 73; i++)
+                for (int i = 0; i < SamplesPerPacket; i++)
                 {
                     _ecgBuffer[(writeIdx + i) % BufferLength] = packetSamples[i];
                 }
 
                 // Next write position, used by the snapshot
-                _currentBufferPosition = (writeIdx + 73) % BufferLength;
+                _currentBufferPosition = (writeIdx + SamplesPerPacket) % BufferLength;
 
                 // Record timestamp & packet counter
-                _timestamps.Add(timestampUtcMicroseconds);
+                _timestamps.Add(timestampMs);
                 PacketCounter++;
             }
         }

@@ -430,18 +430,18 @@ public partial class DeviceTestPanel : UserControl
         gridResult.Visibility = Visibility.Visible;
         txtHeaderSub.Text = $"{s.FixtureName} · {(s.Mode == DeviceTestMode.Single ? "pevný test" : "průběžný test")} · {s.Start:d. M. yyyy H:mm}";
 
-        var (vb, vc, vi) = s.Verdict switch
+        var (verdictBrush, bannerColor, verdictIcon) = s.Verdict switch
         {
             DeviceTestSeverity.OK => (TxtOk, Color.FromRgb(0xF1, 0xF8, 0xE9), MaterialDesignThemes.Wpf.PackIconKind.CheckCircle),
             DeviceTestSeverity.Warning => (TxtWarn, Color.FromRgb(0xFF, 0xF3, 0xE0), MaterialDesignThemes.Wpf.PackIconKind.AlertCircle),
             _ => (TxtErr, Color.FromRgb(0xFF, 0xEB, 0xEE), MaterialDesignThemes.Wpf.PackIconKind.AlertOctagon)
         };
-        bannerVerdict.BorderBrush = vb;
-        bannerVerdict.Background = new SolidColorBrush(vc);
-        iconVerdict.Kind = vi;
-        iconVerdict.Foreground = vb;
+        bannerVerdict.BorderBrush = verdictBrush;
+        bannerVerdict.Background = new SolidColorBrush(bannerColor);
+        iconVerdict.Kind = verdictIcon;
+        iconVerdict.Foreground = verdictBrush;
         txtVerdict.Text = s.VerdictText;
-        txtVerdict.Foreground = vb;
+        txtVerdict.Foreground = verdictBrush;
 
         lstSummary.ItemsSource = s.Summary.ToList();
         BuildStatsTable(s);
@@ -548,14 +548,14 @@ public partial class DeviceTestPanel : UserControl
                 // fázový úhel: průměr naměřených / referenční hodnota
                 g.Children.Add(Cell(row, 8, (Math.Round(r.MeanPa, 1) + 0.0).ToString("0.0", Cz) + "° / " + r.ExpectedPa.ToString("0.0", Cz) + "°",
                     13, false, HorizontalAlignment.Right, new SolidColorBrush(Color.FromRgb(0x75, 0x75, 0x75))));
-                string st; System.Windows.Media.Brush sb;
-                (st, sb) = r.Severity switch
+                string stateText; System.Windows.Media.Brush stateBrush;
+                (stateText, stateBrush) = r.Severity switch
                 {
                     DeviceTestSeverity.OK => (r.Unstable ? "nestabilní" : "OK", r.Unstable ? TxtWarn : TxtOk),
                     DeviceTestSeverity.Warning => ("varování", TxtWarn),
                     _ => ("CHYBA", TxtErr)
                 };
-                g.Children.Add(Cell(row, 9, st, 13, true, HorizontalAlignment.Left, sb));
+                g.Children.Add(Cell(row, 9, stateText, 13, true, HorizontalAlignment.Left, stateBrush));
                 row++;
             }
         }

@@ -433,8 +433,7 @@ namespace JalneLor.Components.HRV
                     seriesECG.Visibility = Visibility.Collapsed;
                 }
 
-                var ppg = BTDevice.GetPPGPreview(placement);
-                seriesPPG.ItemsSource = ppg;
+                seriesPPG.ItemsSource = BTDevice.GetPPGPreview(placement);
                 if (BTDevice.HasPPGsignal != false) seriesPPG.Visibility = Visibility.Visible; else
                 {
                     seriesPPG.ItemsSource = null;
@@ -814,7 +813,7 @@ namespace JalneLor.Components.HRV
 
             var src = BTDevice.previewECGraw.GetBuffer();                               // scaled preview buffer
             var raw = new double[src.Length];
-            for (int i = 0; i < raw.Length; i++) raw[i] = src[i] * 2047.0;
+            for (int i = 0; i < raw.Length; i++) raw[i] = src[i] * EcgAnalysis.MaxAdc;
 
             _ = Task.Run(() =>
             {

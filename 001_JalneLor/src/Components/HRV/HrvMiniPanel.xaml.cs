@@ -21,9 +21,9 @@ namespace JalneLor.Components.HRV
         internal void Update(HRVResults results, HrvSegment s, string label, SolidColorBrush lcolor)
         {
             // Výšky sloupců proporcionální k maximu
-            double maxSegment = results.MaxLF;
-            double maxSeg = results.MaxHF;
-            double maxValue = Math.Max(maxSegment, maxSeg);
+            double maxLF = results.MaxLF;
+            double maxHF = results.MaxHF;
+            double maxValue = Math.Max(maxLF, maxHF);
 
             double pLF = (s?.LF ?? 0.0) / maxValue;
             double pHF = (s?.HF ?? 0.0) / maxValue;

@@ -47,7 +47,7 @@ namespace JalneLor.Device.DynProto
         private const double MaxSlewRateKgPerFrame = 25;
         private static DateTime _lastValidForceTime = DateTime.MinValue;
 
-        // ── 功能5: 差分质量监控 ──
+        // ── 差分质量监控 ──
         private static int _windowErrors;
         private static int _windowTotal;
         private const double WindowDurationSec = 2;
@@ -87,7 +87,7 @@ namespace JalneLor.Device.DynProto
             int forceCount = 0;
             while (queue.TryDequeue(out var frame))
             {
-                // 功能5: 滑动窗口每 2s 重置
+                // 滑动窗口每 2s 重置
                 ResetWindowIfExpired();
                 _windowTotal++;
 
@@ -113,13 +113,13 @@ namespace JalneLor.Device.DynProto
                     double rawForce = frame.ForceKg;
                     double afterTare = rawForce - _tareOffset;
 
-                    // 始终更新 LastRawForceKg + LastFrameType（优化 3: 无条件输出）
+                    // 始终更新 LastRawForceKg + LastFrameType（无条件输出）
                     LastRawForceKg = afterTare;
                     LastFrameType = frame.Type;
                     _lastValidForceTime = DateTime.Now;
                     forceCount++;
 
-                    // (RS-2) 双向 slew-rate 拒绝
+                    // 双向 slew-rate 拒绝
                     if (Math.Abs(afterTare - _previousAcceptedForce) <= MaxSlewRateKgPerFrame)
                     {
                         LastForceKg = afterTare;
@@ -262,7 +262,7 @@ namespace JalneLor.Device.DynProto
         {
             if (!IsReceiving) return SignalQuality.Lost;
 
-            // 功能5: 用滑动窗口算质量，而非累计值
+            // 用滑动窗口算质量，而非累计值
             if (_windowTotal == 0) return SignalQuality.Good;
             double errorRate = (double)_windowErrors / _windowTotal;
             return errorRate switch
