@@ -38,10 +38,10 @@ public partial class BasicTrendOld : UserControl
                     .OrderBy(x => x.Time)
                     .ToList()
                     .Select(x => (x, x.GetBiaResults()))
+                    .Where(x => x.Item2 != null)
                     .ToList();
                 if (bioResults.Where(x => x.Item2 != null).Count() <= 2)
                     return;
-                bioResults = bioResults.Where(x => x.Item2 != null).ToList();
                 var weights = bioResults.Select(x => (x.Item1, x.Item2.Weight));
                 seriesLow1.ItemsSource = weights.Select(x => new DataPoint(DateTimeAxis.ToDouble(x.Item1.Time), x.Item2)).ToList();
                 var maxMeasured = weights.Max(x => x.Item2);
