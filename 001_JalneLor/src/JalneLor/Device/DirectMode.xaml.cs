@@ -85,8 +85,8 @@ namespace JalneLor.Device
             {
                 dt.Stop();
                 dt = null;
-                BTDevice.CurrentMode = BoardMode.IDLE;
             }
+            BTDevice.CurrentMode = BoardMode.IDLE;
         }
     }
 }
